@@ -174,7 +174,7 @@ namespace MeetingControlServer.Avalonia.Services
             {
                 // Only a timeout is logged here; a phone that left any other way still raises
                 // OnClientDisconnected.
-                if (why ==  PhoneLeft.WentSilent)
+                if (why ==  PhoneLeft.StoppedAnswering)
                     Console.WriteLine($"[GrpcServerManager] {name} stopped answering: no longer connected");
                 OnClientDisconnected?.Invoke(name);
             };

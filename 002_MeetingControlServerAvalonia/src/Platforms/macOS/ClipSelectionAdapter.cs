@@ -16,6 +16,6 @@ internal sealed class ClipSelectionAdapter : IClipSelection
     /// <summary>
     /// Returns the manager's result unchanged: a rectangle as X, Y, Width and Height, or null.
     /// </summary>
-    public async Task<(int X, int Y, int Width, int Height)?> CaptureAndCloseAsync() =>
+    public async Task<(int x, int y, int width, int height)?> CaptureAndCloseAsync() =>
         await ClipSelectionManager.Instance.CaptureAndCloseAsync();
 }
