@@ -59,8 +59,8 @@ public struct NSRange(nint start, nint len)
     public nint Length = len;
 }
 
-/// <summary>A dictionary; nothing here reads one.</summary>
-public class NSDictionary : NSObject
+/// <summary>A dictionary of objects by key (see Foundation.NetService.cs).</summary>
+public partial class NSDictionary : NSObject
 {
 }
 

@@ -56,7 +56,7 @@ public class SCContentFilter : NSObject
 }
 
 /// <summary>A stream's frame size, frame interval and audio choices.</summary>
-public class SCStreamConfiguration : NSObject
+public partial class SCStreamConfiguration : NSObject
 {
     public nuint Width { get; set; }
 
@@ -110,7 +110,7 @@ public class SCRecordingOutput : NSObject
 }
 
 /// <summary>A capture stream; with a recording output it writes that output's file while capturing.</summary>
-public class SCStream : NSObject
+public partial class SCStream : NSObject
 {
     private readonly SCStreamConfiguration _configuration;
     private readonly ISCStreamDelegate? _delegate;
@@ -161,6 +161,7 @@ public class SCStream : NSObject
                     ? TimeSpan.FromSeconds((double)interval.Value / interval.TimeScale)
                     : TimeSpan.FromSeconds(1.0 / 60);
                 _timer = new Timer(_ => Tick(), null, tick, tick);
+                StartOutputs();
             }
             catch (Exception ex)
             {
@@ -184,8 +185,14 @@ public class SCStream : NSObject
         completionHandler?.Invoke(error);
     }
 
+    /// <summary>Starts and stops the sample-buffer outputs (ScreenCaptureKit.Capture.cs), under the gate.</summary>
+    partial void StartOutputs();
+
+    partial void StopOutputs();
+
     private void Stop()
     {
+        StopOutputs();
         _timer?.Dispose();
         _timer = null;
         _file?.Dispose();

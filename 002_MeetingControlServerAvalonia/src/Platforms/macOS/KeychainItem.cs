@@ -1,0 +1,35 @@
+/*
+ * Reads, saves and removes one Keychain generic password (service + account). A save replaces the
+ * item and reports whether the Keychain took it; a missing item reads as null.
+ */
+using Foundation;
+using Security;
+
+namespace MeetingControlServer.Avalonia.Platforms.macOS;
+
+/// <summary>One generic password in the login Keychain.</summary>
+internal sealed class KeychainItem(string service, string account)
+{
+    private SecRecord Query() => new(SecKind.GenericPassword) { Service = service, Account = account };
+
+    public byte[]? Read()
+    {
+        using var query = Query();
+        var record = SecKeyChain.QueryAsRecord(query, out var status);
+        return status == SecStatusCode.Success ? record?.ValueData?.ToArray() : null;
+    }
+
+    public bool Save(byte[] value)
+    {
+        Remove();
+        using var record = Query();
+        record.ValueData = NSData.FromArray(value);
+        return SecKeyChain.Add(record) == SecStatusCode.Success;
+    }
+
+    public void Remove()
+    {
+        using var query = Query();
+        SecKeyChain.Remove(query);
+    }
+}
