@@ -6,6 +6,7 @@
  * console and rethrown.
  */
 using Avalonia;
+using Avalonia.ReactiveUI;
 using System;
 using MeetingControlServer.Avalonia.Services;
 using MeetingControlServer.Avalonia.Views;
@@ -113,5 +114,6 @@ class Program
             .UsePlatformDetect()
             .WithInterFont()
             .LogToTrace()
+            .UseReactiveUI()
             .With(new MacOSPlatformOptions { ShowInDock = true });
 }

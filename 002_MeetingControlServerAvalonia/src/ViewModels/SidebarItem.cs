@@ -28,7 +28,7 @@ public class SidebarItem
     {
         Page = HostPage.Notes;
         SectionId = section.Id;
-        Label = section.Label;
+        Label = section.Name;
         Icon = StreamGeometry.Parse(SectionIcon);
         IconSize = 12;
         FontSize = 12;
