@@ -40,7 +40,7 @@ public sealed class NotesLibrary
     public static string DefaultFolder() =>
         Environment.GetEnvironmentVariable("MC_NOTES_DIR") is { Length: > 0 } dir
             ? dir
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MeetingControlServer", "Notes");
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "MeetingControlServer", "Notes");
 
     /// <summary>Fires after every change, on the thread that made it.</summary>
     public event Action? Changed;
