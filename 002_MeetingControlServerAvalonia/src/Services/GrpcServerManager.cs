@@ -184,7 +184,7 @@ namespace MeetingControlServer.Avalonia.Services
         
         /// <summary>Where the paired-device register is kept by default, next to the certificate.</summary>
         public static string DefaultPairedDevicesFile => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "MeetingControlServer", "paired_devices.json");
         
         /// <summary>
@@ -286,7 +286,7 @@ namespace MeetingControlServer.Avalonia.Services
 
         /// <summary>Where the server's TLS certificate (and its private key) are kept.</summary>
         public static string CertificatePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "MeetingControlServer", "server.pfx");
             
         /// <summary>
