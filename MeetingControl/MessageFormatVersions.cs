@@ -1,3 +1,6 @@
+/*
+ * The message format versions host and phone put in every header.
+ */
 namespace MeetingControl;
 
 /// <summary>The major version of the messages host and phone exchange; a different major version is refused.</summary>

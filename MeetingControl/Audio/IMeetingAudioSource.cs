@@ -1,3 +1,7 @@
+/*
+ * The meeting's audio as the hub consumes it: one source, started when the first phone listens and
+ * stopped after the last.
+ */
 using MeetingControlProto;
 
 namespace MeetingControl.Audio;

@@ -1,3 +1,7 @@
+/*
+ * What the caption bar draws: rows of styled runs and the bar's style, built by CaptionBarController
+ * and drawn by the platform's view.
+ */
 namespace MeetingControl.Captions;
 
 /// <summary>How a run of caption text is drawn: the speaker's name in bold, text the recognizer may still change in italics.</summary>

@@ -1,3 +1,6 @@
+/*
+ * The platform's caption bar as CaptionBarController drives it: show rows, hide, and the user's close.
+ */
 namespace MeetingControl.Captions;
 
 /// <summary>The on-screen caption bar that CaptionBarController drives.</summary>

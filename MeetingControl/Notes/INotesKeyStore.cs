@@ -1,3 +1,6 @@
+/*
+ * Where the notes' encryption key is kept; NotesCipher reads it, or makes and saves one.
+ */
 namespace MeetingControl.Notes;
 
 /// <summary>Keeps the key that encrypts the meeting notes (the Keychain on a Mac).</summary>
