@@ -1,9 +1,10 @@
 /*
  * The desktop program as the job tests run it: the program's App on Avalonia's headless platform,
  * with HOME, the notes folder and the test-run hooks pointed at a temporary folder before anything
- * reads them. One main window and view model (so one gRPC server on the fixed ports) serve every
- * desktop test; it is made the way App does it, under a lifetime that records a quit instead of
- * ending the process, and its first-launch questions are answered as a person would.
+ * reads them (the phone job tests share it). One main window and view model (so one gRPC server on
+ * the fixed ports) serve every desktop test; it is made the way App does it, under a lifetime that
+ * records a quit instead of ending the process, and its first-launch questions are answered as a
+ * person would.
  */
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -50,6 +51,7 @@ public sealed class DesktopHost
         Environment.SetEnvironmentVariable("MC_TEST_RUN", "1");
         Environment.SetEnvironmentVariable("MC_TEST_UPDATE_FEED", NewerFeed);
         Environment.SetEnvironmentVariable("MC_DEMO_TAB", "settings");
+        Environment.SetEnvironmentVariable("MACOS_STUB_DISPLAY", "800x600");
         Console.SetOut(Printed);
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {

@@ -2,9 +2,11 @@
  * One test per phone-facing job of JOBS.md (3, 20 to 33, 37): the generated client calls the real
  * server over TLS and checks what shows the job works.
  */
+using Avalonia.Headless.XUnit;
 using Grpc.Core;
 using Grpc.Net.Client;
 using MeetingControl.Helpers;
+using MeetingControl.Notes;
 using MeetingControlProto;
 using MeetingControlServer.Avalonia.Platforms.macOS;
 using MeetingControlServer.Avalonia.Services;
@@ -134,7 +136,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.Contains(Directory.GetFiles(fixture.Screenshots, "Screenshot-*.png"), f => File.ReadAllBytes(f).SequenceEqual(png));
     }
 
-    [Fact] // 26
+    [AvaloniaFact] // 26 (the clip is read on the app's UI thread, which runs only in these tests)
     public async Task AClipWithNoSelectionWindowIsTheFullScreen()
     {
         var phone = await _host.PairedAsync("Jay");
@@ -219,7 +221,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.Equal((uint)ResponseErrorCodes.NotesAlreadyReceived, (await Client.SaveMeetingNoteAsync(note)).ResponseHeader.ErrorCode);
 
         Assert.Contains(GrpcServerManager.Notes.AllNotes(), n => (n.Id, n.Title, n.DeviceName) == (note.NoteId, "Budget review", "Pia"));
-        var files = Directory.GetFiles(fixture.NotesDir);
+        var files = Directory.GetFiles(NotesLibrary.DefaultFolder());
         Assert.NotEmpty(files);
         Assert.DoesNotContain(files, f => File.ReadAllText(f).Contains("Budget"));
     }

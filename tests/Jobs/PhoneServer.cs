@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using Avalonia.Headless;
 using Grpc.Net.Client;
 using MeetingControlProto;
 using MeetingControlServer.Avalonia.Platforms.macOS;
@@ -101,23 +102,18 @@ public sealed class RunningServer : IDisposable
 }
 
 /// <summary>
-/// The desktop's server, wired as MainWindowViewModel wires it, with HOME, the notes, the folders
-/// and the stand-in's state in a temp folder. The prompt allows a phone unless its name starts
-/// with "Denied". Events holds presence ("+name", "-name") and activity notices ("title: text").
+/// The desktop's server, wired as MainWindowViewModel wires it, in the process's test environment
+/// (DesktopHost's module initializer points HOME, the notes and the display at a temp folder). The
+/// prompt allows a phone unless its name starts with "Denied". Events holds presence ("+name",
+/// "-name") and activity notices ("title: text").
 /// </summary>
 public sealed class PhoneServer : IDisposable
 {
-    static readonly string[] Variables = ["HOME", "XDG_CONFIG_HOME", "MC_NOTES_DIR", "MACOS_STUB_DISPLAY"];
-    readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
-
     public PhoneServer()
     {
-        // ApplicationData is HOME/.config, and "" when that folder is missing.
-        Directory.CreateDirectory(Path.Combine(Root, ".config"));
-        Environment.SetEnvironmentVariable("HOME", Root);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-        Environment.SetEnvironmentVariable("MC_NOTES_DIR", NotesDir);
-        Environment.SetEnvironmentVariable("MACOS_STUB_DISPLAY", "800x600");
+        // The app starts first, as in the program: Avalonia's UI thread is then the headless one,
+        // and this recorder, made after the app's, is the one the service uses (Current).
+        HeadlessUnitTestSession.GetOrStartForAssembly(GetType().Assembly).Dispatch(() => { }, default).Wait();
         Recorder = ScreenRecorder.Create();
         Recorder.RecordingFolderProvider = () => Recordings;
         MacMeetingControlService.ScreenshotFolderProvider = () => Screenshots;
@@ -128,10 +124,9 @@ public sealed class PhoneServer : IDisposable
         Server = new RunningServer(server);
     }
 
-    public string Root { get; } = Directory.CreateTempSubdirectory("mc-jobs-").FullName;
+    public string Root { get; } = Directory.CreateDirectory(Path.Combine(Jobs.DesktopHost.Root, "phone")).FullName;
     public string Screenshots => Path.Combine(Root, "Screenshots");
     public string Recordings => Path.Combine(Root, "Recordings");
-    public string NotesDir => Path.Combine(Root, "Notes");
     public IScreenRecorder Recorder { get; }
     public RunningServer Server { get; }
     public ConcurrentQueue<string> Events { get; } = new();
@@ -152,9 +147,6 @@ public sealed class PhoneServer : IDisposable
         Server.Dispose();
         Recorder.StopRecording();
         MacMeetingControlService.ScreenshotFolderProvider = null;
-        foreach (var (name, value) in _saved)
-            Environment.SetEnvironmentVariable(name, value);
-        Directory.Delete(Root, true);
     }
 }
 
