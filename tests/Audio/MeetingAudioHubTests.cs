@@ -2,6 +2,7 @@ using Grpc.Core;
 using Google.Protobuf;
 using MeetingControl.Audio;
 using MeetingControlProto;
+using MeetingControl.Tests.Jobs;
 using Xunit;
 
 namespace MeetingControl.Tests.Audio;
@@ -37,13 +38,6 @@ public class MeetingAudioHubTests
         ClientId = id,
     };
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-            await Task.Delay(10);
-        Assert.True(condition());
-    }
-
     [Fact]
     public async Task OneSource_ServesEachPhoneUntilItLeaves()
     {
@@ -59,7 +53,7 @@ public class MeetingAudioHubTests
         Assert.Equal(1, source.Starts);
         source.Send(10);
         source.Send(20);
-        await Until(() => a.Count == 2 && b.Count == 2);
+        await DesktopHost.Until(() => a.Count == 2 && b.Count == 2, seconds: 2);
         Assert.Equal(new ulong[] { 1, 2 }, a.Frames.Select(f => f.Sequence));
 
         hub.End("a");
@@ -67,7 +61,7 @@ public class MeetingAudioHubTests
         Assert.Equal(new AudioStreamStats(2, 30), statsA);
         Assert.Equal(0, source.Stops);
         source.Send(5);
-        await Until(() => b.Count == 3);
+        await DesktopHost.Until(() => b.Count == 3, seconds: 2);
         Assert.Equal(2, a.Count);
 
         bGone.Cancel();

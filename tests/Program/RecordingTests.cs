@@ -1,5 +1,6 @@
 using MeetingControlServer.Avalonia.Platforms.macOS;
 using MeetingControlServer.Avalonia.Services;
+using MeetingControl.Tests.Jobs;
 using Xunit;
 
 namespace MeetingControl.Tests;
@@ -41,7 +42,7 @@ public class RecordingTests
 
         limit.Start(recorder, TimeSpan.FromMinutes(5));
         fire.SetResult();
-        await WaitFor(() => recorder.Stops == 1);
+        await DesktopHost.Until(() => recorder.Stops == 1, seconds: 2);
         Assert.False(recorder.IsRecording);
     }
 
@@ -85,11 +86,5 @@ public class RecordingTests
     {
         var recorder = new FakeRecorder { StopTakes = TimeSpan.FromSeconds(1) };
         Assert.False(await RecordingExit.StopAndSaveAsync(recorder, "sleep", TimeSpan.FromMilliseconds(50), new RecordingTimeLimit()));
-    }
-
-    static async Task WaitFor(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(10);
-        Assert.True(condition());
     }
 }
