@@ -24,10 +24,13 @@ public static class HostSettings
     private static readonly object Gate = new();
     private static Values? _values;
 
-    private static string FilePath => Path.Combine(
+    /// <summary>The MeetingControlServer folder of the user's application data, where the host keeps its files.</summary>
+    internal static string Folder => Path.Combine(
         Environment.GetFolderPath(
             Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
-        "MeetingControlServer", "settings.json");
+        "MeetingControlServer");
+
+    private static string FilePath => Path.Combine(Folder, "settings.json");
 
     /// <summary>This computer's id towards the phones, made once.</summary>
     public static string DeviceId
