@@ -186,6 +186,19 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
+    public async Task J09_TheConnectionsListStatusAndToastFollowThePhones()
+    {
+        var h = await Shared;
+        var phone = new DeviceProfile { DeviceId = "list-phone", DeviceName = "List Phone", DeviceType = "iPhone" };
+        int before = Opened.Count;
+        h.Server.NotifyClientSeen(phone);
+        await Until(() => h.Vm.HasConnections && h.Vm.ConnectionStatus == "Connected: List Phone");
+        Assert.Contains("List Phone", TextOf(await NextWindow<DeviceConnectedToast>(before)));
+        h.Server.NotifyClientDisconnected(phone);
+        await Until(() => !h.Vm.HasConnections && h.Vm.ConnectionStatus == "No Connection");
+    }
+
+    [AvaloniaFact]
     public async Task J10_RecordingStatusFollowsTheRecorder_AndStopRecordingStopsIt()
     {
         var h = await Shared;

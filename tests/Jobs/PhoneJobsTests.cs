@@ -1,5 +1,5 @@
 /*
- * One test per phone-facing job of JOBS.md (3, 20 to 33, 37): the generated client calls the real
+ * One test per phone-facing job of JOBS.md (3, 20 to 33, 35, 37): the generated client calls the real
  * server over TLS and checks what shows the job works.
  */
 using Avalonia.Headless.XUnit;
@@ -241,6 +241,14 @@ public class PhoneJobsTests(PhoneServer fixture)
         while (await call.ResponseStream.MoveNext()) { }
         PhoneServer.WaitFor(() => fixture.Events.Contains("Meeting audio: Quy stopped listening to the meeting audio."));
         Assert.Equal((uint)ResponseErrorCodes.AuthenticationFailed, (await Client.PingAsync(_host.Status(phone))).ResponseHeader.ErrorCode);
+    }
+
+    [Fact] // 35
+    public void TheHostIsAdvertisedWithItsIdAndPorts()
+    {
+        var server = _host.Server;
+        Assert.Contains($"[NSNetService] publish \"{server.DeviceName}\" _meetingcontrol._tcp.local. port {server.TlsPort} " +
+            $"txt id={server.DeviceId} port={_host.BasePort} tlsPort={server.TlsPort}", Jobs.DesktopHost.Printed.ToString());
     }
 
     [Fact] // 37, 14

@@ -1,5 +1,6 @@
 /*
- * The addresses offered to a phone and the refusal of connections that came through a VPN.
+ * The addresses offered to a phone and the refusal of connections that came through a VPN (job 34:
+ * the rule the server's connection middleware asks of each connection).
  */
 using MeetingControl.Services;
 using Xunit;
