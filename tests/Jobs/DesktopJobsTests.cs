@@ -304,7 +304,8 @@ public sealed class DesktopJobsTests
     [AvaloniaFact]
     public async Task J17_TheNotesTreeFollowsTheLibraryAndTheSearch()
     {
-        var notes = (await Shared).Vm.Notes;
+        var h = await Shared;
+        var notes = h.Vm.Notes;
         var zebra = Receive("tree-1", "Apple review", "we spoke about zebras");
         var plain = Receive("tree-2", "Pear review", "nothing striped");
         await Until(() => notes.Sections.FirstOrDefault()?.Notes.Count(n => n.Id.StartsWith("tree-")) == 2);
@@ -313,7 +314,8 @@ public sealed class DesktopJobsTests
         Assert.Equal([zebra.Id], notes.Sections.SelectMany(s => s.Notes).Select(n => n.Id));
         notes.SearchText = "no such words";
         Assert.Empty(notes.Sections);
-        Assert.True(notes.HasNotes);   // a search that finds nothing is not an empty library
+        // A search that finds nothing is not an empty library: no "No notes yet".
+        Assert.False(h.Window.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == notes.EmptyText).IsVisible);
         notes.SearchText = "";
         Library.DeleteNote(zebra.Id);
         Library.DeleteNote(plain.Id);
