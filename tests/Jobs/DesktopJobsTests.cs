@@ -146,6 +146,16 @@ public sealed class DesktopJobsTests
         _launchCheckDone = DateTime.UtcNow.AddSeconds(11);
         await Task.Delay(2500);
         Assert.Equal(before, Opened.Count);
+
+        // Terms declined at a launch: the program quits and keeps no agreement.
+        string? agreed = HostSettings.TermsAgreed;
+        HostSettings.TermsAgreed = null;
+        int quits = h.Lifetime.Quits;
+        h.Vm.SetParentWindow(h.Window);
+        Press(await NextWindow<TermsWindow>(before), "Quit");
+        await Until(() => h.Lifetime.Quits == quits + 1);
+        Assert.Null(HostSettings.TermsAgreed);
+        HostSettings.TermsAgreed = agreed;
     }
 
     [AvaloniaFact]
