@@ -63,8 +63,8 @@ class Program
         }
     }
 
-    // Headless: run the pairing gRPC server alone. Blocks until Ctrl+C or
-    // process exit, then stops the server, closes crash reporting and removes
+    // Headless: run the pairing gRPC server alone. Blocks until Ctrl+C,
+    // SIGTERM or process exit, then stops the server, closes crash reporting and removes
     // the paired file.
     static void RunHeadlessServer()
     {
@@ -99,6 +99,9 @@ class Program
         // and the cleanup steps after it run.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
         AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Set();
+        // The web host's console lifetime cancels SIGTERM's exit, so ProcessExit never comes: end the wait here too.
+        using var terminate = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+            System.Runtime.InteropServices.PosixSignal.SIGTERM, signal => { signal.Cancel = true; stop.Set(); });
         stop.Wait();
 
         server.StopServer();
