@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MeetingControl.Tests;
 
-/// <summary>A recorder that only keeps its state; StopRecording can be made slow.</summary>
+/// <summary>A recorder that only keeps its state; StopRecording can be held until the test lets it go (10 s at most).</summary>
 sealed class FakeRecorder : IScreenRecorder
 {
     public bool IsRecording { get; set; } = true;
@@ -14,14 +14,14 @@ sealed class FakeRecorder : IScreenRecorder
     public TimeSpan RecordingElapsed => TimeSpan.Zero;
     public event Action<bool>? RecordingStateChanged;
     public Func<string>? RecordingFolderProvider { get; set; }
-    public TimeSpan StopTakes { get; set; }
+    public ManualResetEventSlim StopGate { get; } = new(true);
     public int Stops;
 
     public bool StartRecording(bool video, bool speaker, bool mic, string prefix) => IsRecording = true;
 
     public bool StopRecording()
     {
-        Thread.Sleep(StopTakes);
+        StopGate.Wait(TimeSpan.FromSeconds(10));
         Interlocked.Increment(ref Stops);
         IsRecording = false;
         RecordingStateChanged?.Invoke(false);
@@ -84,7 +84,9 @@ public class RecordingTests
     [Fact]
     public async Task ExitGivesUpWaitingOnAStopThatTakesTooLong()
     {
-        var recorder = new FakeRecorder { StopTakes = TimeSpan.FromSeconds(1) };
+        var recorder = new FakeRecorder();
+        recorder.StopGate.Reset();
         Assert.False(await RecordingExit.StopAndSaveAsync(recorder, "sleep", TimeSpan.FromMilliseconds(50), new RecordingTimeLimit()));
+        recorder.StopGate.Set();
     }
 }
