@@ -69,7 +69,7 @@ public sealed class DesktopJobsTests
         var h = await Shared;
         h.Window.Close();   // closing only hides: the app stays in the tray
         Assert.False(h.Window.IsVisible);
-        Click(TrayItem(h, "Show Live Companion Desktop"));
+        Click(TrayItem(h, "Show " + h.App.Name));
         Assert.True(h.Window.IsVisible);
 
         var captions = TrayItem(h, "Hide Live Captions");
@@ -133,7 +133,7 @@ public sealed class DesktopJobsTests
             a => Assert.StartsWith("TermsWindow: Before you start", a),
             a => Assert.Contains("PairingPromptWindow: ", a),
             a => Assert.Contains(MainWindowViewModel.StartAtLoginQuestion, a),
-            a => Assert.Contains("Version 99.0 of Live Companion Desktop is available", a));
+            a => Assert.Contains($"Version 99.0 of {h.App.Name} is available", a));
         Assert.True(h.PairingHeldByTerms);
         Assert.Equal(PairStatus.PairingRefused, h.EarlyPairing);
         Assert.Equal(TermsOfUse.CurrentVersion, TermsOfUse.AgreedVersionOf(HostSettings.TermsAgreed));
