@@ -53,7 +53,7 @@ public class MeetingAudioHubTests
         Assert.Equal(1, source.Starts);
         source.Send(10);
         source.Send(20);
-        await DesktopHost.Until(() => a.Count == 2 && b.Count == 2, seconds: 2);
+        await DesktopHost.Until(() => a.Count == 2 && b.Count == 2);
         Assert.Equal(new ulong[] { 1, 2 }, a.Frames.Select(f => f.Sequence));
 
         hub.End("a");
@@ -61,7 +61,7 @@ public class MeetingAudioHubTests
         Assert.Equal(new AudioStreamStats(2, 30), statsA);
         Assert.Equal(0, source.Stops);
         source.Send(5);
-        await DesktopHost.Until(() => b.Count == 3, seconds: 2);
+        await DesktopHost.Until(() => b.Count == 3);
         Assert.Equal(2, a.Count);
 
         bGone.Cancel();

@@ -42,7 +42,7 @@ public class RecordingTests
 
         limit.Start(recorder, TimeSpan.FromMinutes(5));
         fire.SetResult();
-        await DesktopHost.Until(() => recorder.Stops == 1, seconds: 2);
+        await DesktopHost.Until(() => recorder.Stops == 1);
         Assert.False(recorder.IsRecording);
     }
 
