@@ -150,10 +150,10 @@ public sealed class DesktopHost
         return Opened.Skip(after).OfType<T>().First(w => w.IsVisible);
     }
 
-    /// <summary>Waits (letting the UI thread run) until the condition holds, then asserts it.</summary>
-    public static async Task Until(Func<bool> condition, int seconds = 15)
+    /// <summary>Waits (letting the UI thread run) up to 15 s until the condition holds, then asserts it.</summary>
+    public static async Task Until(Func<bool> condition)
     {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition() && DateTime.UtcNow < end;)
+        for (var end = DateTime.UtcNow.AddSeconds(15); !condition() && DateTime.UtcNow < end;)
             await Task.Delay(25);
         Assert.True(condition());
     }

@@ -296,7 +296,7 @@ public sealed class DesktopJobsTests
     public async Task J16_CheckForUpdateAnswersNewerLatestOrCannotCheck_AndTheLegalLinksOpen()
     {
         var h = await Shared;
-        await Until(() => DateTime.UtcNow > _launchCheckDone, 15);
+        await Until(() => DateTime.UtcNow > _launchCheckDone);
         Feed(NewerFeed);
         Assert.Contains("Version 99.0", await Answer(h.Vm.CheckForUpdateCommand, "Download"));
         await Until(() => Printed.ToString().Contains("[Open] https://site.example/mc-99.dmg"));
