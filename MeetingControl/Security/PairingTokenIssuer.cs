@@ -14,6 +14,7 @@ public sealed class PairingTokenIssuer
     private readonly object _gate = new();
     private string? _token;
     private DateTime _expiresUtc;
+    private readonly HashSet<string> _used = new();
 
     /// <summary>A null lifetime keeps each token for five minutes.</summary>
     public PairingTokenIssuer(TimeSpan? lifetime = null)
@@ -44,14 +45,16 @@ public sealed class PairingTokenIssuer
     }
 
     /// <summary>
-    /// Retires <paramref name="token"/> after it paired a phone and issues the next one; false when
-    /// it is no longer the current token (another phone used it up first, or it was renewed).
+    /// Retires <paramref name="token"/> after it paired a phone and, while it is still the current
+    /// one, issues the next; false when another phone used it up first. A token renewed on expiry
+    /// while the person was answering still pairs once.
     /// </summary>
     internal bool UseUp(string token, DateTime utcNow)
     {
         lock (_gate)
         {
-            if (_token == null || !PairingAuthority.SameText(token, _token)) return false;
+            if (!_used.Add(token)) return false;
+            if (_token == null || !PairingAuthority.SameText(token, _token)) return true;
             _token = null;
         }
         Current(utcNow);

@@ -148,6 +148,22 @@ public sealed class PairingAuthorityTests : IDisposable
     }
 
     [Fact]
+    public async Task TokenRenewedDuringThePrompt_StillPairsOnePhone()
+    {
+        var allow = new TaskCompletionSource<bool>();
+        _answer = _ => allow.Task;
+        string token = _authority.Tokens.Current(DateTime.UtcNow);
+        Task<PairingOutcome> first = _authority.PairAsync(Phone("a"), token);
+        Task<PairingOutcome> second = _authority.PairAsync(Phone("b"), token);
+        _authority.Tokens.Current(DateTime.UtcNow.AddHours(1)); // the window's timer renews the expired token
+        allow.SetResult(true);
+
+        PairStatus[] statuses = (await Task.WhenAll(first, second)).Select(o => o.Status).ToArray();
+        Assert.Single(statuses, PairStatus.PairingSucceeded);
+        Assert.Single(statuses, PairStatus.PairingRefused);
+    }
+
+    [Fact]
     public void Token_IsRenewedWhenItExpires()
     {
         var issuer = new PairingTokenIssuer(TimeSpan.FromMinutes(1));
