@@ -53,7 +53,7 @@ public class ClipSelectionManager
             var window = _window;
             if (window == null) return null;
             Rect region = window.SelectedRegion;
-            double scale = window.RenderScaling;
+            double scale = window.DesktopScaling;
             PixelPoint origin = window.Position;
             window.Close();
             if (region.X < 0 || region.Y < 0 || region.Width <= 0 || region.Height <= 0) return null;
