@@ -6,9 +6,12 @@
 using System.Reactive.Linq;
 using System.Text.Json;
 using System.Windows.Input;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -247,6 +250,46 @@ public sealed class DesktopJobsTests
             && !Opened.OfType<HighlighterOverlayWindow>().Any(w => w.IsVisible));
         Assert.True((DateTime.UtcNow - shown).TotalSeconds >= 4.5);
         seconds.Value = 15;
+    }
+
+    [AvaloniaFact]
+    public async Task HighlighterPenLeavesAStroke_AndTheSpotlightFollowsThePointer()
+    {
+        await Shared;
+        HighlighterOverlayManager.Instance.ShowHighlighter(Colors.Red, 100);
+        await Until(() => Opened.OfType<HighlighterOverlayWindow>().Any(w => w.IsVisible && !w.IsSpotlight));
+        var pen = Opened.OfType<HighlighterOverlayWindow>().Last(w => w.IsVisible);
+        pen.MouseDown(new Point(100, 200), MouseButton.Left);
+        for (var x = 120; x <= 400; x += 20) pen.MouseMove(new Point(x, 200), RawInputModifiers.LeftMouseButton);
+        pen.MouseUp(new Point(400, 200), MouseButton.Left);
+        var stroke = Pixels(pen);
+        Assert.All([150, 250, 350], x => Assert.True(stroke(x, 200) is (> 200, < 40, < 40, _), $"no stroke at {x}"));
+
+        HighlighterOverlayManager.Instance.ShowHighlighter(Colors.Red, 60, spotlight: true);
+        await Until(() => Opened.OfType<HighlighterOverlayWindow>().Any(w => w.IsVisible && w.IsSpotlight));
+        var spot = Opened.OfType<HighlighterOverlayWindow>().Last(w => w.IsVisible);
+        var centre = new Point(spot.Bounds.Width / 2, spot.Bounds.Height / 2);
+        spot.MouseMove(new Point(150, centre.Y));
+        var dim = Pixels(spot);
+        Assert.True(dim(150, (int)centre.Y).A < 20, "the pointer is dimmed");
+        Assert.True(dim((int)centre.X, (int)centre.Y).A > 100, "the centre is clear");
+        HighlighterOverlayManager.Instance.HideHighlighter();
+        await Until(() => !spot.IsVisible);
+    }
+
+    /// <summary>The window's rendered frame, read as (R, G, B, A) at a point.</summary>
+    private static Func<int, int, (byte R, byte G, byte B, byte A)> Pixels(Window window)
+    {
+        using var frame = window.CaptureRenderedFrame()!;
+        using var buffer = frame.Lock();
+        var bytes = new byte[buffer.RowBytes * buffer.Size.Height];
+        System.Runtime.InteropServices.Marshal.Copy(buffer.Address, bytes, 0, bytes.Length);
+        var (row, rgba) = (buffer.RowBytes, buffer.Format == Avalonia.Platform.PixelFormat.Rgba8888);
+        return (x, y) =>
+        {
+            var i = y * row + x * 4;
+            return rgba ? (bytes[i], bytes[i + 1], bytes[i + 2], bytes[i + 3]) : (bytes[i + 2], bytes[i + 1], bytes[i], bytes[i + 3]);
+        };
     }
 
     [AvaloniaFact]

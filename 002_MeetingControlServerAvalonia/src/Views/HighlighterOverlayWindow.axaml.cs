@@ -3,7 +3,7 @@
  * press, move and release on the canvas build a Polyline point by point, with _isDrawing and
  * _currentStroke tracking the stroke in progress. Finished strokes stay on the canvas until the
  * window closes. In spotlight mode the window, once opened and sized, inserts a dimming path with
- * an elliptical hole, and each pointer move recenters that hole. Escape raises Escaped and then
+ * an elliptical hole, and each pointer move puts a new hole at the pointer in the old one's place. Escape raises Escaped and then
  * closes the window in either mode.
  */
 using Avalonia;
@@ -176,19 +176,25 @@ public partial class HighlighterOverlayWindow : Window
             if (_spotlightHole != null && _canvas != null)
             {
                 var p = e.GetPosition(_canvas);
-                // Changing Rect moves the hole inside the existing path without rebuilding the
-                // path. A pointer at (500, 300) gives a 240 by 240 rect starting at (380, 180).
-                _spotlightHole.Rect = new Rect(
-                    p.X - SpotlightRadius, p.Y - SpotlightRadius,
-                    SpotlightRadius * 2, SpotlightRadius * 2);
+                // A new hole takes the old one's place in the group, which redraws the path (a
+                // changed Rect on the old hole would not reach it). A pointer at (500, 300) gives
+                // a 240 by 240 rect starting at (380, 180).
+                _spotlightHole = new EllipseGeometry
+                {
+                    Rect = new Rect(
+                        p.X - SpotlightRadius, p.Y - SpotlightRadius,
+                        SpotlightRadius * 2, SpotlightRadius * 2),
+                };
+                ((GeometryGroup)_spotlightPath!.Data!).Children[1] = _spotlightHole;
             }
             return;
         }
 
-        // Moves between strokes add nothing, so hovering in pen mode draws no marks.
+        // Moves between strokes add nothing, so hovering in pen mode draws no marks. The stroke
+        // gets a new list of points, since a Polyline redraws only when Points is set.
         if (_isDrawing && _currentStroke != null && _canvas != null)
         {
-            _currentStroke.Points.Add(e.GetPosition(_canvas));
+            _currentStroke.Points = [.. _currentStroke.Points, e.GetPosition(_canvas)];
         }
     }
 
