@@ -24,10 +24,16 @@ public enum DeviceChange
 /// <remarks>Not thread-safe: the caller locks.</remarks>
 public sealed class ConnectedDeviceTracker
 {
-    sealed class Entry(DeviceProfile profile, DateTime lastSeen)
+    sealed class Entry
     {
-        public DeviceProfile Profile = profile;
-        public DateTime LastSeen = lastSeen;
+        public DeviceProfile Profile;
+        public DateTime LastSeen;
+
+        public Entry(DeviceProfile profile, DateTime lastSeen)
+        {
+            Profile = profile;
+            LastSeen = lastSeen;
+        }
     }
 
     /// <summary>How often the caller should call RemoveExpired.</summary>

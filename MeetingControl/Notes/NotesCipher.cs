@@ -25,9 +25,6 @@ public sealed class NotesCipher
                 throw new NotesStorageException(
                     "The key that protects your meeting notes couldn't be saved. Allow access to the Keychain and try again.");
         }
-        if (key.Length != KeySize)
-            throw new NotesStorageException(
-                "The saved notes key is damaged, so the notes can't be opened. Remove it from the Keychain to start new notes.");
         return new NotesCipher(key);
     }
 

@@ -5,4 +5,9 @@
 namespace MeetingControl.Notes;
 
 /// <summary>A notes file couldn't be written or read; the message is meant for the user.</summary>
-public sealed class NotesStorageException(string message, Exception? inner = null) : Exception(message, inner);
+public sealed class NotesStorageException : Exception
+{
+    public NotesStorageException(string message, Exception? inner = null) : base(message, inner)
+    {
+    }
+}

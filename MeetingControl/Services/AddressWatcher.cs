@@ -7,10 +7,16 @@ using System.Net.NetworkInformation;
 namespace MeetingControl.Services;
 
 /// <summary>Raises Changed when the address list differs from the last one seen.</summary>
-public sealed class AddressWatcher(Func<IEnumerable<string>> addresses)
+public sealed class AddressWatcher
 {
+    readonly Func<IEnumerable<string>> _addresses;
     readonly object _gate = new();
     List<string> _last = [];
+
+    public AddressWatcher(Func<IEnumerable<string>> addresses)
+    {
+        _addresses = addresses;
+    }
 
     /// <summary>The new list; raised on the thread the network event arrives on.</summary>
     public event Action<IReadOnlyList<string>>? Changed;
@@ -18,7 +24,7 @@ public sealed class AddressWatcher(Func<IEnumerable<string>> addresses)
     /// <summary>Takes the current list and starts listening for network address changes.</summary>
     public void Start()
     {
-        lock (_gate) _last = addresses().ToList();
+        lock (_gate) _last = _addresses().ToList();
         NetworkChange.NetworkAddressChanged += (_, _) => Check();
         NetworkChange.NetworkAvailabilityChanged += (_, _) => Check();
     }
@@ -28,7 +34,7 @@ public sealed class AddressWatcher(Func<IEnumerable<string>> addresses)
         List<string> now;
         lock (_gate)
         {
-            now = addresses().ToList();
+            now = _addresses().ToList();
             if (now.SequenceEqual(_last)) return;
             _last = now;
         }

@@ -32,16 +32,14 @@ public static class NetworkDiagnosis
                interfaces.Any(i => HasPrefix(i.InterfaceName, TunnelPrefixes) && Normalize(i.Address) == local);
     }
 
-    /// <summary>The "Phone can't connect?" text naming the addresses, with a network line only when a name is given.</summary>
-    public static string HostHelpText(IEnumerable<string> addresses, string? networkName = null)
+    /// <summary>The "Phone can't connect?" text naming the addresses.</summary>
+    public static string HostHelpText(IEnumerable<string> addresses)
     {
         var list = addresses.ToList();
         var text = new StringBuilder("Phone can't connect?\n\n");
         text.AppendLine(list.Count == 0
             ? "This computer has no network address. Connect it to Wi-Fi or Ethernet first."
             : $"This computer's address: {string.Join(", ", list)}");
-        if (!string.IsNullOrWhiteSpace(networkName))
-            text.AppendLine($"Network: {networkName}");
         text.AppendLine();
         text.AppendLine("• Put the phone on the same Wi-Fi network as this computer.");
         text.AppendLine("• Turn off VPN on both: connections through a VPN are refused.");

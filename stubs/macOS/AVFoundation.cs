@@ -61,12 +61,10 @@ public class AVAsset : NSObject
 
 public enum AVAssetExportSessionStatus : long
 {
-    Unknown = 0,
     Waiting = 1,
     Exporting = 2,
     Completed = 3,
     Failed = 4,
-    Cancelled = 5,
 }
 
 /// <summary>Exports an asset to a file: the stand-in copies the asset's file to <see cref="OutputUrl"/>.</summary>

@@ -40,7 +40,6 @@ public enum NSBackingStore : ulong
 
 public enum NSWindowLevel : long
 {
-    Normal = 0,
     Floating = 3,
 }
 
@@ -66,10 +65,7 @@ public class NSWindow : NSResponder
     public NSWindow(CGRect contentRect, NSWindowStyle aStyle, NSBackingStore bufferingType, bool deferCreation)
     {
         Frame = contentRect;
-        StyleMask = aStyle;
     }
-
-    public NSWindowStyle StyleMask { get; set; }
 
     public CGRect Frame { get; private set; }
 

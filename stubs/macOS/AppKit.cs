@@ -173,14 +173,11 @@ public static class NSStringAttributeKey
 
 public enum NSTextAlignment : ulong
 {
-    Left = 0,
     Right = 1,
 }
 
 public enum NSWritingDirection : long
 {
-    Natural = -1,
-    LeftToRight = 0,
     RightToLeft = 1,
 }
 

@@ -7,7 +7,6 @@ namespace CoreMedia;
 public enum CMBlockBufferError
 {
     None = 0,
-    BadOffsetParameter = -12703,
 }
 
 /// <summary>A block of media data.</summary>
@@ -23,8 +22,6 @@ public class CMBlockBuffer : IDisposable
     public CMBlockBufferError CopyDataBytes(nuint offsetToData, nuint dataLength, out byte[] destination)
     {
         destination = new byte[dataLength];
-        if (offsetToData + dataLength > DataLength)
-            return CMBlockBufferError.BadOffsetParameter;
         Array.Copy(_data, (int)offsetToData, destination, 0, (int)dataLength);
         return CMBlockBufferError.None;
     }

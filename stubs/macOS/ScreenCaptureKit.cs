@@ -125,15 +125,13 @@ public partial class SCStream : NSObject
         _delegate = @delegate;
     }
 
-    /// <summary>Attaches the output; one per stream.</summary>
+    /// <summary>Attaches the output.</summary>
     public bool AddRecordingOutput(SCRecordingOutput recordingOutput, out NSError? error)
     {
         lock (_gate)
-        {
-            error = _output is null ? null : new NSError("The stream already has a recording output");
-            _output ??= recordingOutput;
-            return error is null;
-        }
+            _output = recordingOutput;
+        error = null;
+        return true;
     }
 
     /// <summary>Starts ticking and, with an output, creates its file; the handler gets null or the error.</summary>
@@ -144,8 +142,6 @@ public partial class SCStream : NSObject
         {
             try
             {
-                if (_timer is not null)
-                    throw new InvalidOperationException("The stream is already capturing");
                 if (_output is not null)
                 {
                     var c = _configuration;
@@ -173,16 +169,12 @@ public partial class SCStream : NSObject
         completionHandler?.Invoke(error);
     }
 
-    /// <summary>Stops ticking and closes the file; the handler gets an error when nothing was capturing.</summary>
+    /// <summary>Stops ticking and closes the file; the handler gets null.</summary>
     public void StopCapture(Action<NSError?>? completionHandler)
     {
-        NSError? error;
         lock (_gate)
-        {
-            error = _timer is null ? new NSError("The stream is not capturing") : null;
             Stop();
-        }
-        completionHandler?.Invoke(error);
+        completionHandler?.Invoke(null);
     }
 
     /// <summary>Starts and stops the sample-buffer outputs (ScreenCaptureKit.Capture.cs), under the gate.</summary>

@@ -48,14 +48,13 @@ internal static class Program
 
         try
         {
-            // The Status page encodes a one-element array; a bare object is taken as well.
+            // The Status page encodes a one-element array.
             using var doc = JsonDocument.Parse(opts.GetValueOrDefault("--qr") ?? File.ReadAllText(opts["--qr-file"]));
-            var qr = doc.RootElement.ValueKind == JsonValueKind.Array ? doc.RootElement[0] : doc.RootElement;
+            var qr = doc.RootElement[0];
             var serverId = qr.GetProperty("DeviceId").GetString() ?? "";
             var fingerprint = qr.GetProperty("CertificateFingerprint").GetString() ?? "";
             var port = qr.GetProperty("TlsPort").GetInt32();
             var host = opts.GetValueOrDefault("--host") ?? qr.GetProperty("IpAddress").GetString() ?? "";
-            if (host.Contains(':')) host = $"[{host}]";
 
             var statePath = opts.GetValueOrDefault("--state") ?? "phone-state.json";
             var state = File.Exists(statePath)

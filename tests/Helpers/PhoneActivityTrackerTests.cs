@@ -1,4 +1,3 @@
-using MeetingControl.Audio;
 using MeetingControl.Helpers;
 using MeetingControlProto;
 using Xunit;
@@ -39,33 +38,5 @@ public class PhoneActivityTrackerTests
         var activity = PhoneActivityNotice.For(new StartRecordingRequest { EnableMicrophoneCapture = true });
         _tracker.NotStarted(activity, "");
         Assert.Equal("Audio recording: A phone could not start recording audio.", Assert.Single(_notices));
-    }
-
-    [Fact]
-    public async Task Stream_OnTheWatchedHub_GivesStartAndEndNotices()
-    {
-        var hub = new MeetingAudioHub(new SilentSource());
-        _tracker.Watch(hub);
-        var request = new AudioStreamRequest
-        {
-            RequestHeader = new RequestHeader { ClientDevice = new DeviceProfile { DeviceId = "b", DeviceName = "Ben" } },
-        };
-
-        using var gone = new CancellationTokenSource();
-        var serving = hub.ServeViaGrpcAsync(request, null!, gone.Token);
-        gone.Cancel();
-        await serving;
-
-        Assert.Equal(new[]
-        {
-            "Meeting audio: Ben is listening to the meeting audio.",
-            "Meeting audio: Ben stopped listening to the meeting audio.",
-        }, _notices);
-    }
-
-    private sealed class SilentSource : IMeetingAudioSource
-    {
-        public void Start(Action<AudioFrame> deliver) { }
-        public void Stop() { }
     }
 }

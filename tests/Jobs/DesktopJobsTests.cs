@@ -1,11 +1,12 @@
 /*
- * One test a desktop job of shared/JOBS.md, through the program's own App, main window, pages and
+ * One test a desktop job, through the program's own App, main window, pages and
  * view models as the program joins them (DesktopHost), on the headless UI thread. Dialogs are
  * answered by their buttons; the test-run hooks stand in for the pickers and the update feed.
  */
 using System.Reactive.Linq;
 using System.Text.Json;
 using System.Windows.Input;
+using AppKit;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -40,7 +41,7 @@ public sealed class DesktopJobsTests
     private static NotesLibrary Library => GrpcServerManager.Notes;
 
     [AvaloniaFact]
-    public async Task J01_SidebarSwitchesThePages_AndMcDemoTabOpensOne()
+    public async Task SidebarSwitchesThePages_AndMcDemoTabOpensOne()
     {
         var h = await Shared;
         Assert.Equal(HostPage.Settings, h.FirstPage);
@@ -67,7 +68,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J02_TrayItemsShowTheWindow_ToggleCaptions_AndQuit_AboutShowsTheVersion()
+    public async Task TrayItemsShowTheWindow_ToggleCaptions_AndQuit_AboutShowsTheVersion()
     {
         var h = await Shared;
         h.Window.Close();   // closing only hides: the app stays in the tray
@@ -98,7 +99,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J04_DemoModeShowsFixedValues_WhileTheServicesStayReal()
+    public async Task DemoModeShowsFixedValues_WhileTheServicesStayReal()
     {
         // Program.DemoMode has a private setter read once by the constructor, so this drives
         // EnableDemoMode, which the constructor calls in demo mode, and restores the window after.
@@ -129,7 +130,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J05_FirstLaunchAsksTheTermsThenStartAtLoginOnce_ThenChecksForUpdates()
+    public async Task FirstLaunchAsksTheTermsThenStartAtLoginOnce_ThenChecksForUpdates()
     {
         var h = await Shared;
         Assert.Collection(h.Asked,
@@ -162,7 +163,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J06_TheQrCodeCarriesTheHostsJson_RedrawnOnANewToken_NoneWithoutAnAddress()
+    public async Task TheQrCodeCarriesTheHostsJson_RedrawnOnANewToken_NoneWithoutAnAddress()
     {
         var h = await Shared;
         RollToken(h);
@@ -178,14 +179,14 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J07_ConnectionHelpNamesTheAddresses()
+    public async Task ConnectionHelpNamesTheAddresses()
     {
         var h = await Shared;
         Assert.Contains(h.Vm.IpAddress, await Answer(h.Vm.ConnectionHelpCommand, "OK"));
     }
 
     [AvaloniaFact]
-    public async Task J08_ViewFolderMakesTheFolderAndOpensIt()
+    public async Task ViewFolderMakesTheFolder()
     {
         // On Linux OpenFolder takes its xdg-open branch, so TestRun.Open prints nothing here.
         var h = await Shared;
@@ -199,7 +200,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J09_TheConnectionsListStatusAndToastFollowThePhones()
+    public async Task TheConnectionsListStatusAndToastFollowThePhones()
     {
         var h = await Shared;
         var phone = new DeviceProfile { DeviceId = "list-phone", DeviceName = "List Phone", DeviceType = "iPhone" };
@@ -212,7 +213,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J10_RecordingStatusFollowsTheRecorder_AndStopRecordingStopsIt()
+    public async Task RecordingStatusFollowsTheRecorder_AndStopRecordingStopsIt()
     {
         var h = await Shared;
         Assert.True(await Task.Run(() => h.Recorder.StartRecording(false, false, true, "status")));
@@ -223,7 +224,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J11_RunAtStartupTurnsTheLoginItemOnAndOff()
+    public async Task RunAtStartupTurnsTheLoginItemOnAndOff()
     {
         var h = await Shared;
         var box = h.Window.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Content as string == "Run the program when system starts");
@@ -234,7 +235,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J12_HighlighterSecondsAreKept_AndTheOverlayClosesAfterThem()
+    public async Task HighlighterSecondsAreKept_AndTheOverlayClosesAfterThem()
     {
         var h = await Shared;
         var seconds = h.Window.GetLogicalDescendants().OfType<NumericUpDown>().Single();
@@ -293,7 +294,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J13_APairedPhoneIsListed_AndRemoveRevokesIt()
+    public async Task APairedPhoneIsListed_AndRemoveRevokesIt()
     {
         var h = await Shared;
         var header = await Pair(h, "remove-phone", "Remove Phone");
@@ -305,7 +306,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J14_ResetIdentityRevokesEveryPhone_WithANewFingerprintAndQr()
+    public async Task ResetIdentityRevokesEveryPhone_WithANewFingerprintAndQr()
     {
         var h = await Shared;
         var header = await Pair(h, "reset-phone", "Reset Phone");
@@ -318,7 +319,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J15_PickedFoldersAreKept_AndNewFilesLandThere()
+    public async Task PickedFoldersAreKept_AndNewFilesLandThere()
     {
         var h = await Shared;
         var (shots, recordings) = (Path.Combine(Root, "picked", "shots"), Path.Combine(Root, "picked", "recordings"));
@@ -336,14 +337,15 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J16_CheckForUpdateAnswersNewerLatestOrCannotCheck_AndTheLegalLinksOpen()
+    public async Task CheckForUpdateAnswersNewerLatestOrCannotCheck_AndTheLegalLinksOpen()
     {
         var h = await Shared;
         await Until(() => DateTime.UtcNow > _launchCheckDone);
         Feed(NewerFeed);
         Assert.Contains("Version 99.0", await Answer(h.Vm.CheckForUpdateCommand, "Download"));
         await Until(() => Printed.ToString().Contains("[Open] https://site.example/mc-99.dmg"));
-        Feed($$"""{"version":"{{h.Vm.AppVersion}}","url":"https://site.example/mc.dmg"}""");
+        // The running build's version in two parts (1.0 against 1.0.0.0) is the same version.
+        Feed($$"""{"version":"{{new Version(h.Vm.AppVersion).ToString(2)}}","url":"https://site.example/mc.dmg"}""");
         Assert.Contains($"You have the latest version ({h.Vm.AppVersion})", await Answer(h.Vm.CheckForUpdateCommand, "OK"));
         Feed("<html>502</html>");
         Assert.Contains("Couldn't check for updates", await Answer(h.Vm.CheckForUpdateCommand, "OK"));
@@ -355,7 +357,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J17_TheNotesTreeFollowsTheLibraryAndTheSearch()
+    public async Task TheNotesTreeFollowsTheLibraryAndTheSearch()
     {
         var h = await Shared;
         var notes = h.Vm.Notes;
@@ -375,7 +377,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J18_GroupsAreMadeRenamedAndDeleted_TheirNotesGoBackToUngrouped()
+    public async Task GroupsAreMadeRenamedAndDeleted_TheirNotesGoBackToUngrouped()
     {
         var h = await Shared;
         var notes = h.Vm.Notes;
@@ -401,7 +403,7 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J19_ANoteIsOpenedRenamedMovedSavedAsTextAndDeleted()
+    public async Task ANoteIsOpenedRenamedMovedSavedAsTextAndDeleted()
     {
         var h = await Shared;
         var notes = h.Vm.Notes;
@@ -436,10 +438,15 @@ public sealed class DesktopJobsTests
     }
 
     [AvaloniaFact]
-    public async Task J36_QuitSavesAnActiveRecordingFirst()
+    public async Task SleepAndQuitSaveAnActiveRecordingFirst()
     {
         var h = await Shared;
         ScreenRecorder.Current = h.Recorder;
+        Assert.True(await Task.Run(() => h.Recorder.StartRecording(false, false, true, "sleep")));
+        NSWorkspace.SharedWorkspace.NotificationCenter.PostNotificationName(NSWorkspace.WillSleepNotification, null);
+        Assert.False(h.Recorder.IsRecording);
+        Assert.Single(Directory.GetFiles(h.Vm.RecordingFolderPath, "sleep-*.m4a"));
+
         Assert.True(await Task.Run(() => h.Recorder.StartRecording(false, false, true, "quit")));
         int quits = h.Lifetime.Quits;
         Click(TrayItem(h, "Quit"));

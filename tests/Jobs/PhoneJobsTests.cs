@@ -1,6 +1,6 @@
 /*
- * One test per phone-facing job of JOBS.md (3, 20 to 33, 35, 37): the generated client calls the real
- * server over TLS and checks what shows the job works.
+ * One test per phone-facing job: the generated client calls the real server over TLS and checks
+ * what shows the job works.
  */
 using Avalonia.Headless.XUnit;
 using Grpc.Core;
@@ -31,7 +31,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         }
     }
 
-    [Fact] // 3
+    [Fact]
     public async Task TheHeadlessServerRefusesPairingWithNoOneToAsk()
     {
         // As Program.RunHeadlessServer makes it: its own paired file, no prompt, no caption bar.
@@ -42,7 +42,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.False(reply.ResponseHeader.SupportsCaptionBar);
     }
 
-    [Fact] // 20
+    [Fact]
     public async Task PairingGivesASecretOnlyWhenAllowedWithTheCurrentToken()
     {
         var allowed = new TestPhone("Ann");
@@ -60,7 +60,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         }
     }
 
-    [Fact] // 21
+    [Fact]
     public async Task ConnectGivesTheFullStatusAndPresenceFollowsThePhone()
     {
         var phone = await _host.PairedAsync("Dee");
@@ -77,7 +77,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.Contains("-Dee", fixture.Events);
     }
 
-    [Fact] // 22
+    [Fact]
     public async Task RequestsNotFromAPairedPhoneForThisHostAreRefused()
     {
         var phone = await _host.PairedAsync("Eve");
@@ -103,7 +103,7 @@ public class PhoneJobsTests(PhoneServer fixture)
             await new MeetingControlService.MeetingControlServiceClient(plain).PingAsync(_host.Status(phone)));
     }
 
-    [Fact] // 23
+    [Fact]
     public async Task MuteAndVolumeAreReadBack()
     {
         var phone = await _host.PairedAsync("Gus");
@@ -116,7 +116,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.Equal((false, true, 30), (status.IsMicrophoneDeviceMuted, status.IsSpeakerDeviceMuted, status.SpeakeVolume));
     }
 
-    [Fact] // 24
+    [Fact]
     public async Task TheWebcamSwitchAnswersWithTheStatus()
     {
         var phone = await _host.PairedAsync("Hal");
@@ -125,7 +125,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.Equal(MacWebcamControl.HasWebcam(), status.HasWebcam);
     }
 
-    [Fact] // 25
+    [Fact]
     public async Task AScreenshotArrivesAsAPngOfTheToldSizeAndACopyIsSaved()
     {
         var phone = await _host.PairedAsync("Ivy");
@@ -136,7 +136,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.Contains(Directory.GetFiles(fixture.Screenshots, "Screenshot-*.png"), f => File.ReadAllBytes(f).SequenceEqual(png));
     }
 
-    [AvaloniaFact] // 26 (the clip is read on the app's UI thread, which runs only in these tests)
+    [AvaloniaFact] // the clip is read on the app's UI thread, which runs only in these tests
     public async Task AClipWithNoSelectionWindowIsTheFullScreen()
     {
         var phone = await _host.PairedAsync("Jay");
@@ -145,7 +145,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.Equal((800, 600, 800, 600), (width, height, first.Width, first.Height));
     }
 
-    [Fact] // 27, 33
+    [Fact]
     public async Task ARecordingIsWrittenStoppedByItsLimitAndAnnounced()
     {
         var phone = await _host.PairedAsync("Kim");
@@ -166,7 +166,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.Contains("Audio recording: Kim is recording audio.", fixture.Events);
     }
 
-    [Fact] // 28
+    [Fact]
     public async Task PremiumIsEnabled()
     {
         var phone = await _host.PairedAsync("Lou");
@@ -175,7 +175,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.True(header.IsPremiumBuildEnabled);
     }
 
-    [Fact] // 29
+    [Fact]
     public async Task TheHighlighterFlagsFollowEnableAndDisable()
     {
         var phone = await _host.PairedAsync("Mo");
@@ -187,7 +187,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.False((await Client.DisableScreenHighlighterAsync(_host.Status(phone))).ResponseHeader.IsHighlighterActive);
     }
 
-    [Fact] // 30
+    [Fact]
     public async Task TheCaptionBarShowsOnePhoneAtATime()
     {
         var (first, second) = (await _host.PairedAsync("Ned"), await _host.PairedAsync("Ola"));
@@ -212,7 +212,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         await Client.DisconnectAsync(_host.Status(second));
     }
 
-    [Fact] // 31
+    [Fact]
     public async Task ANoteIsStoredEncryptedOnceAndListed()
     {
         var phone = await _host.PairedAsync("Pia");
@@ -226,7 +226,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.DoesNotContain(files, f => File.ReadAllText(f).Contains("Budget"));
     }
 
-    [Fact] // 32, 13, 33
+    [Fact]
     public async Task MeetingAudioReachesTheListenerUntilItsPhoneIsRevoked()
     {
         var phone = await _host.PairedAsync("Quy");
@@ -243,7 +243,7 @@ public class PhoneJobsTests(PhoneServer fixture)
         Assert.Equal((uint)ResponseErrorCodes.AuthenticationFailed, (await Client.PingAsync(_host.Status(phone))).ResponseHeader.ErrorCode);
     }
 
-    [Fact] // 35
+    [Fact]
     public void TheHostIsAdvertisedWithItsIdAndPorts()
     {
         var server = _host.Server;
@@ -251,12 +251,15 @@ public class PhoneJobsTests(PhoneServer fixture)
             $"txt id={server.DeviceId} port={_host.BasePort} tlsPort={server.TlsPort}", Jobs.DesktopHost.Printed.ToString());
     }
 
-    [Fact] // 37, 14
+    [Fact]
     public async Task TheIdentityIsKeptAcrossARestartAndResetOnDemand()
     {
         using var again = new RunningServer(new GrpcServerManager(Guid.NewGuid().ToString(), "Test Mac",
             Path.Combine(fixture.Root, "again-paired.json")) { PairingPrompt = PhoneServer.Approve });
         Assert.Equal(_host.Server.CertificateFingerprint, again.Server.CertificateFingerprint);
+        // The key file is kept under the password in the Keychain, not the fixed one.
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() =>
+            System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12FromFile(GrpcServerManager.CertificatePath, "meetingcontrol-local"));
         var phone = await again.PairedAsync("Rae");
 
         Assert.True(again.Server.ResetIdentity(again.BasePort));

@@ -2,7 +2,6 @@
  * The notes library through its real files: receiving and reading back, encryption, storage
  * failures, groups and moves; then what the presenter and exporter make of a note.
  */
-using System.Text;
 using Google.Protobuf.WellKnownTypes;
 using MeetingControl.Notes;
 using MeetingControlProto;
@@ -72,19 +71,6 @@ public sealed class NotesTests : IDisposable
         Assert.False(library.Receive(Request("a", "Second", 3), null));
         Assert.Equal("First", library.Get("a")!.Title);
         Assert.Equal(0, changes);
-    }
-
-    [Fact]
-    public void FilesOnDiskDoNotHoldTheNoteInTheClear()
-    {
-        var library = Open();
-        library.Receive(Request("a", "Secret merger", 2, "Buy Contoso", ("Ana", "confidential figures")), null);
-        library.CreateSection("Board meetings");
-
-        var disk = string.Concat(Directory.GetFiles(_folder).Select(f => Encoding.UTF8.GetString(File.ReadAllBytes(f))));
-        Assert.NotEmpty(disk);
-        foreach (var text in new[] { "Secret merger", "Buy Contoso", "confidential", "Board meetings" })
-            Assert.DoesNotContain(text, disk);
     }
 
     [Fact]

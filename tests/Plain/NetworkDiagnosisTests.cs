@@ -1,6 +1,6 @@
 /*
- * The addresses offered to a phone and the refusal of connections that came through a VPN (job 34:
- * the rule the server's connection middleware asks of each connection).
+ * The addresses offered to a phone and the refusal of connections that came through a VPN (the rule
+ * the server's connection middleware asks of each connection).
  */
 using MeetingControl.Services;
 using Xunit;
@@ -32,11 +32,9 @@ public class NetworkDiagnosisTests
     }
 
     [Fact]
-    public void HostHelpText_names_the_addresses_and_a_network_only_when_given()
+    public void HostHelpText_names_the_addresses_or_says_there_is_none()
     {
-        var text = NetworkDiagnosis.HostHelpText(["192.168.1.20", "10.0.0.5"]);
-        Assert.Contains("192.168.1.20, 10.0.0.5", text);
-        Assert.DoesNotContain("Network:", text);
-        Assert.Contains("Network: Office", NetworkDiagnosis.HostHelpText(["192.168.1.20"], "Office"));
+        Assert.Contains("192.168.1.20, 10.0.0.5", NetworkDiagnosis.HostHelpText(["192.168.1.20", "10.0.0.5"]));
+        Assert.Contains("no network address", NetworkDiagnosis.HostHelpText([]));
     }
 }

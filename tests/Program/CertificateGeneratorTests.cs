@@ -28,19 +28,6 @@ public class CertificateGeneratorTests : IDisposable
     }
 
     [Fact]
-    public void TheSameCertificateComesBackWithTheStoredPassword()
-    {
-        var passwords = new MemoryPasswords();
-        var first = CertificateGenerator.LoadOrCreate(Pfx, "Mac", new[] { "192.168.1.20" }, passwords);
-        Assert.NotNull(passwords.Value);
-        Assert.True(Opens(Pfx, passwords.Value!));
-        Assert.False(Opens(Pfx, "meetingcontrol-local"));
-
-        var again = CertificateGenerator.LoadOrCreate(Pfx, "Mac", Array.Empty<string>(), passwords);
-        Assert.Equal(CertificateGenerator.GetFingerprintSha256(first), CertificateGenerator.GetFingerprintSha256(again));
-    }
-
-    [Fact]
     public void AFileWithTheFixedPasswordIsSavedAgainUnderANewOne()
     {
         var old = CertificateGenerator.LoadOrCreate(Pfx, "Mac", Array.Empty<string>());

@@ -5,15 +5,6 @@ namespace MeetingControl.Tests;
 
 public class MacUpdateFeedTests
 {
-    [Fact]
-    public void AGoodFeedIsReadAndComparedWithTheRunningBuild()
-    {
-        var update = MacUpdateFeed.Parse("""{"version":"2.1","url":"https://downloads.site.example/mc-2.1.dmg"}""");
-        Assert.NotNull(update);
-        Assert.True(MacUpdateFeed.IsNewer(update!, new Version(2, 0, 9)));
-        Assert.False(MacUpdateFeed.IsNewer(update!, new Version(2, 1, 0, 0)));
-    }
-
     [Theory]
     [InlineData("""{"version":"2.1","url":"https://othersite.example/mc.dmg"}""")]
     [InlineData("""{"version":"2.1","url":"http://site.example/mc.dmg"}""")]

@@ -50,6 +50,8 @@ public class PhonePresenceTests
         var presence = Make();
         presence.Seen(Phone("a", "Ann"));
         _now += TimeSpan.FromSeconds(20);
+        presence.Seen(Phone("a", "Ann"));   // a later ping keeps it
+        _now += TimeSpan.FromSeconds(20);
         presence.Tick();
         Assert.Single(presence.Phones);
 

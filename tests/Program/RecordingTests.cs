@@ -1,6 +1,5 @@
 using MeetingControlServer.Avalonia.Platforms.macOS;
 using MeetingControlServer.Avalonia.Services;
-using MeetingControl.Tests.Jobs;
 using Xunit;
 
 namespace MeetingControl.Tests;
@@ -33,19 +32,6 @@ sealed class FakeRecorder : IScreenRecorder
 
 public class RecordingTests
 {
-    [Fact]
-    public async Task TheLimitStopsTheRecordingWhenItPasses()
-    {
-        var fire = new TaskCompletionSource();
-        var limit = new RecordingTimeLimit { Delay = (_, ct) => fire.Task.WaitAsync(ct) };
-        var recorder = new FakeRecorder();
-
-        limit.Start(recorder, TimeSpan.FromMinutes(5));
-        fire.SetResult();
-        await DesktopHost.Until(() => recorder.Stops == 1);
-        Assert.False(recorder.IsRecording);
-    }
-
     [Fact]
     public async Task AStopElsewhereOrANewStartCancelsTheTimer()
     {

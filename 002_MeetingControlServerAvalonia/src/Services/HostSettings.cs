@@ -21,7 +21,7 @@ public static class HostSettings
         public bool AskedStartAtLogin { get; set; }
     }
 
-    private static readonly object Gate = new();
+    private static readonly object _gate = new object();
     private static Values? _values;
 
     /// <summary>The MeetingControlServer folder of the user's application data, where the host keeps its files.</summary>
@@ -37,7 +37,7 @@ public static class HostSettings
     {
         get
         {
-            lock (Gate)
+            lock (_gate)
             {
                 var values = Load();
                 if (string.IsNullOrEmpty(values.DeviceId))
@@ -87,12 +87,12 @@ public static class HostSettings
 
     private static T Read<T>(Func<Values, T> get)
     {
-        lock (Gate) return get(Load());
+        lock (_gate) return get(Load());
     }
 
     private static void Write(Action<Values> set)
     {
-        lock (Gate)
+        lock (_gate)
         {
             set(Load());
             Save();

@@ -2,7 +2,7 @@
  * The hooks by which a test drives what would otherwise need a person at a dialog. All are set by
  * environment variables: MC_TEST_RUN=1 (open nothing, only print what would open),
  * MC_TEST_PICKED_FOLDER (the folder a folder picker returns), MC_TEST_UPDATE_FEED (the update feed's
- * text, or a file holding it) and MC_TEST_SAVE_FOLDER (where a note is saved without a dialog).
+ * text) and MC_TEST_SAVE_FOLDER (where a note is saved without a dialog).
  */
 using System.ComponentModel;
 using System.Diagnostics;
@@ -17,15 +17,8 @@ public static class TestRun
     /// <summary>The folder a test picks in place of the folder picker.</summary>
     public static string? PickedFolder => Variable("MC_TEST_PICKED_FOLDER");
 
-    /// <summary>The update feed's text in place of the download: the variable's text, or the file it names.</summary>
-    public static string? UpdateFeed
-    {
-        get
-        {
-            string? feed = Variable("MC_TEST_UPDATE_FEED");
-            return feed != null && File.Exists(feed) ? File.ReadAllText(feed) : feed;
-        }
-    }
+    /// <summary>The update feed's text in place of the download.</summary>
+    public static string? UpdateFeed => Variable("MC_TEST_UPDATE_FEED");
 
     /// <summary>The folder a note is saved into in place of the save dialog.</summary>
     public static string? SaveFolder => Variable("MC_TEST_SAVE_FOLDER");

@@ -179,8 +179,7 @@ public sealed class NotesTabViewModel : ReactiveObject
 
     /// <summary>
     /// Whether the library has any notes at all, as opposed to whether a search
-    /// matched some. Driving the empty message off the empty filtered list
-    /// showed "No notes yet" beside a working search that had found nothing.
+    /// matched some.
     /// </summary>
     public bool HasNotes
     {

@@ -8,9 +8,18 @@ using Security;
 namespace MeetingControlServer.Avalonia.Platforms.macOS;
 
 /// <summary>One generic password in the login Keychain.</summary>
-internal sealed class KeychainItem(string service, string account)
+internal sealed class KeychainItem
 {
-    private SecRecord Query() => new(SecKind.GenericPassword) { Service = service, Account = account };
+    private readonly string _service;
+    private readonly string _account;
+
+    public KeychainItem(string service, string account)
+    {
+        _service = service;
+        _account = account;
+    }
+
+    private SecRecord Query() => new(SecKind.GenericPassword) { Service = _service, Account = _account };
 
     public byte[]? Read()
     {

@@ -8,9 +8,14 @@ namespace MeetingControlServer.Avalonia.Platforms.macOS;
 
 /// <summary>The TLS key's password as a Keychain generic password.</summary>
 [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-public sealed class KeychainTlsPasswordStore(string pfxPath) : ITlsKeyPasswordStore
+public sealed class KeychainTlsPasswordStore : ITlsKeyPasswordStore
 {
-    private readonly KeychainItem _item = new("MeetingControlServer TLS key", Path.GetFullPath(pfxPath));
+    private readonly KeychainItem _item;
+
+    public KeychainTlsPasswordStore(string pfxPath)
+    {
+        _item = new KeychainItem("MeetingControlServer TLS key", Path.GetFullPath(pfxPath));
+    }
 
     public string? Get() => _item.Read() is { } bytes ? Encoding.UTF8.GetString(bytes) : null;
 

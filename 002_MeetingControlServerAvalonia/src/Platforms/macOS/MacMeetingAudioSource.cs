@@ -21,7 +21,7 @@ public sealed class MacMeetingAudioSource : IMeetingAudioSource
     private const int SampleRate = 48000;
     private const int Channels = 2;
 
-    private readonly Lock _gate = new();
+    private readonly object _gate = new object();
     private Action<AudioFrame>? _deliver;
     private SCStream? _stream;
     /// <summary>Counts starts and stops, so a setup that finishes after a Stop is dropped.</summary>
@@ -117,13 +117,20 @@ public sealed class MacMeetingAudioSource : IMeetingAudioSource
     }
 
     /// <summary>The stream's audio output.</summary>
-    private sealed class AudioOutput(MacMeetingAudioSource owner) : NSObject, ISCStreamOutput
+    private sealed class AudioOutput : NSObject, ISCStreamOutput
     {
+        private readonly MacMeetingAudioSource _owner;
+
+        public AudioOutput(MacMeetingAudioSource owner)
+        {
+            _owner = owner;
+        }
+
         [Export("stream:didOutputSampleBuffer:ofType:")]
         public void DidOutputSampleBuffer(SCStream stream, CMSampleBuffer sampleBuffer, SCStreamOutputType type)
         {
             if (type == SCStreamOutputType.Audio)
-                owner.OnAudio(sampleBuffer);
+                _owner.OnAudio(sampleBuffer);
         }
     }
 }
