@@ -1,9 +1,9 @@
 /*
  * Starts the host either as the Avalonia desktop app or, with --headless or MC_HEADLESS=1, as a
- * windowless gRPC pairing server that blocks until Ctrl+C, SIGTERM or process exit. Main sets demo mode and
- * starts crash reporting before choosing a path, so both paths share them; RunHeadlessServer reads
- * DemoMode, so that flag must be set first. Any exception that escapes startup is written to the
- * console and rethrown.
+ * windowless gRPC pairing server that blocks until Ctrl+C, SIGTERM or process exit. Main sets demo
+ * mode and starts crash reporting before choosing a path, so both paths share them;
+ * RunHeadlessServer reads DemoMode, so that flag must be set first. Any exception that escapes
+ * startup is written to the console and rethrown.
  */
 using Avalonia;
 using Avalonia.ReactiveUI;

@@ -3,8 +3,8 @@
  * press, move and release on the canvas build a Polyline point by point, with _isDrawing and
  * _currentStroke tracking the stroke in progress. Finished strokes stay on the canvas until the
  * window closes. In spotlight mode the window, once opened and sized, inserts a dimming path with
- * an elliptical hole, and each pointer move puts a new hole at the pointer in the old one's place. Escape raises Escaped and then
- * closes the window in either mode.
+ * an elliptical hole, and each pointer move puts a new hole at the pointer in the old one's place.
+ * Escape raises Escaped and then closes the window in either mode.
  */
 using Avalonia;
 using Avalonia.Controls;
