@@ -390,6 +390,7 @@ public sealed class DesktopJobsTests
         notes.SectionName = "Clients";
         await notes.RenameSectionCommand.Execute();
         Assert.Equal("Clients", Reopened().Section(group.Id)?.Name);
+        Assert.DoesNotContain(Directory.GetFiles(NotesLibrary.DefaultFolder()), f => File.ReadAllText(f).Contains("Clients"));
         await Until(() => h.Vm.TopPages.Any(p => p.SectionId == group.Id && p.Label == "Clients"));
 
         Library.MoveNote(note.Id, group.Id);
