@@ -183,9 +183,7 @@ namespace MeetingControlServer.Avalonia.Services
         }
         
         /// <summary>Where the paired-device register is kept by default, next to the certificate.</summary>
-        public static string DefaultPairedDevicesFile => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
-            "MeetingControlServer", "paired_devices.json");
+        public static string DefaultPairedDevicesFile => Path.Combine(HostSettings.Folder, "paired_devices.json");
         
         /// <summary>
         /// With no prompt wired, the request resolves to false at once, so pairing is refused
@@ -285,9 +283,7 @@ namespace MeetingControlServer.Avalonia.Services
             => new Platforms.macOS.KeychainTlsPasswordStore(pfxPath);
 
         /// <summary>Where the server's TLS certificate (and its private key) are kept.</summary>
-        public static string CertificatePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
-            "MeetingControlServer", "server.pfx");
+        public static string CertificatePath => Path.Combine(HostSettings.Folder, "server.pfx");
             
         /// <summary>
         /// The fixed port the server is reachable on. One per host; a phone that finds the moved
