@@ -44,6 +44,8 @@ namespace MeetingControlServer.Avalonia
         /// cancelled again and a repeated quit request during the save is not handled twice.
         /// </summary>
         private bool _recordingSavedForQuit;
+        /// <summary>The quit-time save; a quit request that comes while it runs is cancelled.</summary>
+        private Task<bool>? _quitSave;
         /// <summary>
         /// Kept in a field so the registration stays referenced for the app's lifetime; disposing
         /// it would remove the SIGTERM handler.
@@ -339,20 +341,25 @@ namespace MeetingControlServer.Avalonia
         /// <summary>
         /// Trace: the first quit while recording cancels shutdown, sets the flag and awaits the
         /// save with a 20-second limit. It then calls Shutdown, and when this handler is raised
-        /// again the flag makes it return, so the quit proceeds. With no active recording it
-        /// returns at once and the original request continues.
+        /// again the flag makes it return, so the quit proceeds; a request raised while the save
+        /// still runs is cancelled. With no active recording it returns at once and the original
+        /// request continues.
         /// </summary>
         private async void OnShutdownRequested(object? sender, ShutdownRequestedEventArgs e)
         {
             if (_recordingSavedForQuit || ScreenRecorder.Current?.IsRecording != true)
             {
+                if (_quitSave?.IsCompleted == false)
+                {
+                    e.Cancel = true;
+                }
                 return;
             }
 
             e.Cancel = true;
             _recordingSavedForQuit = true;
-            await RecordingExit.StopAndSaveAsync(
-                ScreenRecorder.Current, "quitting", TimeSpan.FromSeconds(20));
+            await (_quitSave = RecordingExit.StopAndSaveAsync(
+                ScreenRecorder.Current, "quitting", TimeSpan.FromSeconds(20)));
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 desktop.Shutdown();

@@ -95,10 +95,12 @@ class Program
             TimeSpan.FromSeconds(30),
             TimeSpan.FromSeconds(30));
         var stop = new System.Threading.ManualResetEventSlim(false);
+        var stopped = new System.Threading.ManualResetEventSlim(false);
         // Setting e.Cancel keeps Ctrl+C from ending the process at once, so the wait below returns
         // and the cleanup steps after it run.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Set();
+        // The runtime exits once this handler returns, so it waits for the cleanup below.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { stop.Set(); stopped.Wait(); };
         // The web host's console lifetime cancels SIGTERM's exit, so ProcessExit never comes: end the wait here too.
         using var terminate = System.Runtime.InteropServices.PosixSignalRegistration.Create(
             System.Runtime.InteropServices.PosixSignal.SIGTERM, signal => { signal.Cancel = true; stop.Set(); });
@@ -109,6 +111,7 @@ class Program
         // Only IOException is swallowed; other failures while deleting the file reach the catch in
         // Main.
         try { System.IO.File.Delete(pairedFile); } catch (System.IO.IOException) { }
+        stopped.Set();
     }
 
     // Avalonia configuration, don't remove; also used by visual designer.

@@ -1,7 +1,9 @@
 /*
  * Stands in for macOS's ScreenCaptureKit: one display (see MacOS.Stubs.StandIn), a stream that
  * ticks at its configuration's frame interval, and a recording output that writes its file at the
- * output URL: a header line when capture starts, then a byte per tick until StopCapture. Completion
+ * output URL: a header line when capture starts, then a byte per tick until StopCapture: 1 for a
+ * frame of the display, 0 for a blank one (a filter that includes no windows shows nothing).
+ * Shareable content arrives on a pool thread, as the framework's own queue delivers it. Completion
  * handlers run before StartCapture and StopCapture return; a failed write ends the capture and is
  * reported to both delegates.
  */
@@ -38,7 +40,7 @@ public class SCShareableContent : NSObject
 
     public SCDisplay[] Displays { get; }
 
-    public static Task<SCShareableContent> GetShareableContentAsync() => Task.FromResult(new SCShareableContent());
+    public static Task<SCShareableContent> GetShareableContentAsync() => Task.Run(() => new SCShareableContent());
 }
 
 public enum SCContentFilterOption
@@ -52,7 +54,10 @@ public class SCContentFilter : NSObject
 {
     public SCContentFilter(SCDisplay display, SCWindow[] windows, SCContentFilterOption option)
     {
+        ShowsNothing = option == SCContentFilterOption.Include && windows.Length == 0;
     }
+
+    internal bool ShowsNothing { get; }
 }
 
 /// <summary>A stream's frame size, frame interval and audio choices.</summary>
@@ -112,6 +117,7 @@ public class SCRecordingOutput : NSObject
 /// <summary>A capture stream; with a recording output it writes that output's file while capturing.</summary>
 public partial class SCStream : NSObject
 {
+    private readonly SCContentFilter _filter;
     private readonly SCStreamConfiguration _configuration;
     private readonly ISCStreamDelegate? _delegate;
     private readonly Lock _gate = new();
@@ -121,6 +127,7 @@ public partial class SCStream : NSObject
 
     public SCStream(SCContentFilter filter, SCStreamConfiguration configuration, ISCStreamDelegate? @delegate)
     {
+        _filter = filter;
         _configuration = configuration;
         _delegate = @delegate;
     }
@@ -191,7 +198,7 @@ public partial class SCStream : NSObject
         _file = null;
     }
 
-    /// <summary>Adds a byte to the file; a failed write stops the capture and tells both delegates.</summary>
+    /// <summary>Adds a frame's byte to the file; a failed write stops the capture and tells both delegates.</summary>
     private void Tick()
     {
         NSError error;
@@ -202,7 +209,7 @@ public partial class SCStream : NSObject
                 return;
             try
             {
-                _file.WriteByte(0);
+                _file.WriteByte(_filter.ShowsNothing ? (byte)0 : (byte)1);
                 _file.Flush();
                 return;
             }

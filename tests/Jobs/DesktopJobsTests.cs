@@ -216,11 +216,16 @@ public sealed class DesktopJobsTests
     public async Task RecordingStatusFollowsTheRecorder_AndStopRecordingStopsIt()
     {
         var h = await Shared;
-        Assert.True(await Task.Run(() => h.Recorder.StartRecording(false, false, true, "status")));
+        // Started on the UI thread; the video's frames show the display, none is blank.
+        Assert.True(h.Recorder.StartRecording(true, false, false, "status"));
         await Until(() => h.Vm.IsRecording && h.Vm.RecordingStatus == "Recording");
+        string file = Directory.GetFiles(h.Vm.RecordingFolderPath, "status-*.mp4").Single();
+        long header = new FileInfo(file).Length;
+        await Until(() => new FileInfo(file).Length > header);
         await h.Vm.StopRecordingCommand.Execute();
         await Until(() => !h.Vm.IsRecording && h.Vm.RecordingStatus == "Off");
         Assert.False(h.Recorder.IsRecording);
+        Assert.DoesNotContain((byte)0, File.ReadAllBytes(file)[(int)header..]);
     }
 
     [AvaloniaFact]
@@ -365,13 +370,17 @@ public sealed class DesktopJobsTests
         var plain = Receive("tree-2", "Pear review", "nothing striped");
         await Until(() => notes.Sections.FirstOrDefault()?.Notes.Count(n => n.Id.StartsWith("tree-")) == 2);
         Assert.Equal("", notes.Sections[0].Id);   // Ungrouped first
+        notes.Sections[0].IsExpanded = false;
         notes.SearchText = "ZEBRA";
+        Assert.True(notes.Sections[0].IsExpanded);   // a search opens every section
         Assert.Equal([zebra.Id], notes.Sections.SelectMany(s => s.Notes).Select(n => n.Id));
         notes.SearchText = "no such words";
         Assert.Empty(notes.Sections);
         // A search that finds nothing is not an empty library: no "No notes yet".
         Assert.False(h.Window.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == notes.EmptyText).IsVisible);
         notes.SearchText = "";
+        Assert.False(notes.Sections[0].IsExpanded);   // and its end gives back the fold
+        notes.Sections[0].IsExpanded = true;
         Library.DeleteNote(zebra.Id);
         Library.DeleteNote(plain.Id);
     }
@@ -450,8 +459,16 @@ public sealed class DesktopJobsTests
 
         Assert.True(await Task.Run(() => h.Recorder.StartRecording(false, false, true, "quit")));
         int quits = h.Lifetime.Quits;
+        // The save is held at its end, so a second quit comes while it runs.
+        var saving = new ManualResetEventSlim();
+        Action<bool> hold = _ => saving.Wait(TimeSpan.FromSeconds(10));
+        h.Recorder.RecordingStateChanged += hold;
         Click(TrayItem(h, "Quit"));
-        Assert.Equal(quits, h.Lifetime.Quits);   // held until the recording is saved
+        await Until(() => !h.Recorder.IsRecording);
+        Click(TrayItem(h, "Quit"));
+        Assert.Equal(quits, h.Lifetime.Quits);   // both held until the recording is saved
+        saving.Set();
+        h.Recorder.RecordingStateChanged -= hold;
         await Until(() => h.Lifetime.Shutdowns == 1);
         Assert.False(h.Lifetime.RecordingAtShutdown);
         Assert.Single(Directory.GetFiles(h.Vm.RecordingFolderPath, "quit-*.m4a"));

@@ -130,6 +130,8 @@ public sealed class NotesTabViewModel : ReactiveObject
     // Section expansion, kept across refreshes so topping up one section
     // doesn't close the others. Defaults to open.
     private readonly Dictionary<string, bool> _expanded = [];
+    // The search the shown tree was built for; a searched tree opens every section.
+    private string _treeSearch = string.Empty;
 
     public NotesTabViewModel(NotesLibrary library)
     {
@@ -327,8 +329,11 @@ public sealed class NotesTabViewModel : ReactiveObject
         _refreshing = true;
         try
         {
-            // Remember whether each section is unfolded before the tree is rebuilt.
-            foreach (var section in Sections) _expanded[section.Id] = section.IsExpanded;
+            // Remember whether each section is unfolded before the tree is rebuilt, unless a
+            // search opened them all.
+            if (_treeSearch.Length == 0)
+                foreach (var section in Sections) _expanded[section.Id] = section.IsExpanded;
+            _treeSearch = _searchText;
 
             // Which thing is selected, remembered by identity before the tree
             // is rebuilt: new item instances must not drop the selection.

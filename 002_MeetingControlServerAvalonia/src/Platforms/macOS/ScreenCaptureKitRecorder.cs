@@ -145,7 +145,7 @@ public class ScreenCaptureKitRecorder : IScreenRecorder
             Task<bool> startTask;
             if (enableVideoCapture)
             {
-                startTask = StartVideoAsync(Path.Combine(folder, $"{name}-{stamp}.mp4"), enableSpeakerCapture, enableMicrophoneCapture);
+                startTask = Task.Run(() => StartVideoAsync(Path.Combine(folder, $"{name}-{stamp}.mp4"), enableSpeakerCapture, enableMicrophoneCapture));
             }
             else
             {
@@ -155,13 +155,13 @@ public class ScreenCaptureKitRecorder : IScreenRecorder
                 // ChangeExtension turns "name-stamp.m4a" into "name-stamp.rec.mov" in the same
                 // folder, so the temporary file sits beside its final output.
                 _audioTempMovPath = Path.ChangeExtension(_audioFinalPath, "rec.mov");
-                startTask = StartAudioAsync(_audioTempMovPath, enableSpeakerCapture, enableMicrophoneCapture);
+                startTask = Task.Run(() => StartAudioAsync(_audioTempMovPath, enableSpeakerCapture, enableMicrophoneCapture));
             }
 
-            // The recording setup spans several async ScreenCaptureKit calls. Wait
-            // with a ceiling so a call that never completes can't hang the calling
-            // thread forever.
-            if (!Task.Run(() => startTask).Wait(TimeSpan.FromSeconds(8)) || !IsRecording)
+            // The recording setup spans several async ScreenCaptureKit calls, run on the pool so
+            // they never resume on a calling UI thread that is blocked here. Wait with a ceiling
+            // so a call that never completes can't hang the calling thread forever.
+            if (!startTask.Wait(TimeSpan.FromSeconds(8)) || !IsRecording)
             {
                 // Reached in two cases: the 8-second wait ran out, or the start task finished
                 // without setting a mode flag (no display, AddRecordingOutput refused, or
@@ -236,7 +236,7 @@ public class ScreenCaptureKitRecorder : IScreenRecorder
             return false;
         }
 
-        var filter = new SCContentFilter(display, Array.Empty<SCWindow>(), SCContentFilterOption.Include);
+        var filter = new SCContentFilter(display, Array.Empty<SCWindow>(), SCContentFilterOption.Exclude);
         // In audio mode the frame is 100x100. In video mode it takes the display's reported size.
         // MinimumFrameInterval of 1/30 s caps delivery at 30 frames per second.
         var config = new SCStreamConfiguration
