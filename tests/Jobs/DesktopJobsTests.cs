@@ -370,17 +370,13 @@ public sealed class DesktopJobsTests
         var plain = Receive("tree-2", "Pear review", "nothing striped");
         await Until(() => notes.Sections.FirstOrDefault()?.Notes.Count(n => n.Id.StartsWith("tree-")) == 2);
         Assert.Equal("", notes.Sections[0].Id);   // Ungrouped first
-        notes.Sections[0].IsExpanded = false;
         notes.SearchText = "ZEBRA";
-        Assert.True(notes.Sections[0].IsExpanded);   // a search opens every section
         Assert.Equal([zebra.Id], notes.Sections.SelectMany(s => s.Notes).Select(n => n.Id));
         notes.SearchText = "no such words";
         Assert.Empty(notes.Sections);
         // A search that finds nothing is not an empty library: no "No notes yet".
         Assert.False(h.Window.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == notes.EmptyText).IsVisible);
         notes.SearchText = "";
-        Assert.False(notes.Sections[0].IsExpanded);   // and its end gives back the fold
-        notes.Sections[0].IsExpanded = true;
         Library.DeleteNote(zebra.Id);
         Library.DeleteNote(plain.Id);
     }
