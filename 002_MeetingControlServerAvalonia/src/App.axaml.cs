@@ -3,7 +3,7 @@
  * window closes, and it installs a tray icon whose menu shows the window, toggles live captions
  * and quits. Every quit path (the tray Quit item, the static Quit method and SIGTERM) ends in
  * TryShutdown. The ShutdownRequested handler can then cancel that first request, stop and save an
- * active recording, and shut down for real, with _recordingSavedForQuit letting the second pass
+ * active recording, and shut down for real, with _quitSave letting the second pass
  * through. A sleep observer saves a recording the same way, and the About menu item opens one
  * reusable window showing the version.
  */
@@ -40,11 +40,10 @@ namespace MeetingControlServer.Avalonia
         /// </summary>
         private Window? _aboutWindow;
         /// <summary>
-        /// Set when the quit-time save starts, so the Shutdown issued after the save is not
-        /// cancelled again and a repeated quit request during the save is not handled twice.
+        /// The quit-time save, set when it starts, so the Shutdown issued after the save is not
+        /// cancelled again and a repeated quit request during the save is not handled twice but
+        /// cancelled while it runs.
         /// </summary>
-        private bool _recordingSavedForQuit;
-        /// <summary>The quit-time save; a quit request that comes while it runs is cancelled.</summary>
         private Task<bool>? _quitSave;
         /// <summary>
         /// Kept in a field so the registration stays referenced for the app's lifetime; disposing
@@ -339,15 +338,15 @@ namespace MeetingControlServer.Avalonia
         }
 
         /// <summary>
-        /// Trace: the first quit while recording cancels shutdown, sets the flag and awaits the
-        /// save with a 20-second limit. It then calls Shutdown, and when this handler is raised
-        /// again the flag makes it return, so the quit proceeds; a request raised while the save
-        /// still runs is cancelled. With no active recording it returns at once and the original
-        /// request continues.
+        /// Trace: the first quit while recording cancels shutdown, keeps the save in _quitSave
+        /// and awaits it with a 20-second limit. It then calls Shutdown, and when this handler is
+        /// raised again the finished save makes it return, so the quit proceeds; a request raised
+        /// while the save still runs is cancelled. With no active recording it returns at once
+        /// and the original request continues.
         /// </summary>
         private async void OnShutdownRequested(object? sender, ShutdownRequestedEventArgs e)
         {
-            if (_recordingSavedForQuit || ScreenRecorder.Current?.IsRecording != true)
+            if (_quitSave != null || ScreenRecorder.Current?.IsRecording != true)
             {
                 if (_quitSave?.IsCompleted == false)
                 {
@@ -357,7 +356,6 @@ namespace MeetingControlServer.Avalonia
             }
 
             e.Cancel = true;
-            _recordingSavedForQuit = true;
             await (_quitSave = RecordingExit.StopAndSaveAsync(
                 ScreenRecorder.Current, "quitting", TimeSpan.FromSeconds(20)));
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
