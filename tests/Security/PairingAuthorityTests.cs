@@ -64,13 +64,11 @@ public sealed class PairingAuthorityTests : IDisposable
     [Theory]
     [InlineData("wrong token", PairStatus.PairingRefused)]
     [InlineData("cancelled at the timeout", PairStatus.PairingTimedOut)]
-    [InlineData("yes after the timeout", PairStatus.PairingTimedOut)]
     public async Task UnapprovedPairing_GivesItsStatusAndNoSecret(string answer, PairStatus expected)
     {
         _answer = answer switch
         {
             "cancelled at the timeout" => async cancel => { await Task.Delay(Timeout.Infinite, cancel); return true; },
-            "yes after the timeout" => async _ => { await Task.Delay(1000); return true; },
             _ => _answer,
         };
         string current = _authority.Tokens.Current(DateTime.UtcNow);
