@@ -103,8 +103,8 @@ namespace MeetingControlServer.Avalonia.Services
         public static GrpcServerManager? Instance { get; private set; }
 
         /// <summary>
-        /// Registration-token issuance and verification (DESIGN_PHONE_REGISTRATION.md Phase 2, §2.1).
-        /// Public so the Phase 3 registration RPC can reach it.
+        /// Registration-token issuance and verification.
+        /// Public so the registration RPC can reach it.
         /// </summary>
         public MeetingControl.Security.PairingAuthority Pairing { get; }
 
@@ -330,7 +330,7 @@ namespace MeetingControlServer.Avalonia.Services
                 try
                 {
                     // The certificate is the host's identity, persisted so it survives restarts
-                    // and can be shown for out-of-band verification (trust-on-first-use, §2.3).
+                    // and can be shown for out-of-band verification (trust-on-first-use).
                     var pfxPath = CertificatePath;
                     // The PFX password comes from a keychain-backed store built for this path; any
                     // failure here ends the start before a host is built.
@@ -443,8 +443,7 @@ namespace MeetingControlServer.Avalonia.Services
                 // Register gRPC service (Mac side)
                 _app.MapGrpcService<MacMeetingControlService>();
                 
-                // The plaintext listener is gone (phone registration, DESIGN_PHONE_REGISTRATION.md
-                // Phase 4 §5.3): TLS is the only way in.
+                // The plaintext listener is gone (phone registration): TLS is the only way in.
                 foreach (var ip in localIPs)
                 {
                     // One entry per preferred local address, all carrying the base port rather
@@ -483,7 +482,7 @@ namespace MeetingControlServer.Avalonia.Services
                 
                 Console.WriteLine($"[GrpcServerManager] Server started, TLS (HTTPS/h2) on port {tlsPort}; no plaintext port");
                 
-                // The host app isn't a document app and must not be App Nap'd (§5.4).
+                // The host app isn't a document app and must not be App Nap'd.
                 _serving ??= NSProcessInfo.ProcessInfo.BeginActivity(
                     NSActivityOptions.UserInitiatedAllowingIdleSystemSleep,
                     "Serving paired phones");

@@ -86,7 +86,7 @@ public class MainWindowViewModel : ReactiveObject
     private DispatcherTimer _pairingTokenTimer;
     private bool _hasPairedDevices;
 
-    // First-launch question text (P7), shared so a test pins the exact wording.
+    // First-launch question text, shared so a test pins the exact wording.
     public const string StartAtLoginQuestion =
         "Start Live Companion Desktop when you log in?\n\n"
         + "Your iPhone can then reach this Mac without you opening the "
@@ -286,7 +286,7 @@ public class MainWindowViewModel : ReactiveObject
     }
 
     /// <summary>
-    /// P7: the user agrees to the MeetingControl Terms of Use once, before
+    /// The user agrees to the MeetingControl Terms of Use once, before
     /// the first pairing is accepted.
     ///
     /// Agreement is paused, never refused, when there is no window: a headless
@@ -458,7 +458,7 @@ public class MainWindowViewModel : ReactiveObject
         _grpcServerManager.OnNoticeClosing +=
             () => Dispatcher.UIThread.Post(DeviceConnectedToast.CloseCurrent);
         _grpcServerManager.OnServerStatusChanged += OnGrpcServerStatusChanged;
-        // P7: both checks run together. Approval asks the person; the phone
+        // Both checks run together. Approval asks the person; the phone
         // must still prove the code it read off this screen.
         _grpcServerManager.PairingPrompt = ShowPairingPromptAsync;
         // Each token change redraws the QR code on the UI thread, so the code on screen carries
@@ -870,7 +870,7 @@ public class MainWindowViewModel : ReactiveObject
     
     private void LoadVersion()
     {
-        // P9: the version is the app's own, shown on About and offered
+        // The version is the app's own, shown on About and offered
         // up when reporting a problem.
         string fromBundle = NSBundle.MainBundle
             .ObjectForInfoDictionary("CFBundleVersion")?.ToString();
