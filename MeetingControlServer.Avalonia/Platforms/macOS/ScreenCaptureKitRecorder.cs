@@ -30,7 +30,7 @@ namespace MeetingControlServer.Avalonia.Platforms.macOS;
 /// same promise for both: start, capture, stop, producing a file.
 ///
 /// Video goes straight into a .mp4. Audio-only records a QuickTime
-/// container to a temp .mov and then exports it to a real .m4a through AVAssetExport.
+/// container to a temp .mov and then exports it to a real .m4a through AVAssetExportSession.
 /// </summary>
 public class ScreenCaptureKitRecorder : IScreenRecorder
 {
@@ -150,7 +150,7 @@ public class ScreenCaptureKitRecorder : IScreenRecorder
             else
             {
                 // Audio-only: record a QuickTime container into a temp .mov
-                // and then export it to a real .m4a via AVAssetExport.
+                // and then export it to a real .m4a via AVAssetExportSession.
                 _audioFinalPath = Path.Combine(folder, $"{name}-{stamp}.m4a");
                 // ChangeExtension turns "name-stamp.m4a" into "name-stamp.rec.mov" in the same
                 // folder, so the temporary file sits beside its final output.
@@ -341,7 +341,7 @@ public class ScreenCaptureKitRecorder : IScreenRecorder
         finally
         {
             // Audio-only: export the temp .mov QuickTime container into a proper
-            // .m4a via AVAssetExport. Without it only a .mov stub ever reaches
+            // .m4a via AVAssetExportSession. Without it only a .mov stub ever reaches
             // disk. Cleanup resets flags and notifies subscribers.
             if (wasRecordingAudio && tempMov is not null && finalM4a is not null)
                 ExportAudio(tempMov, finalM4a);
