@@ -124,11 +124,11 @@ namespace MeetingControlServer.Avalonia
 
                 // On macOS, a Reopen activation comes from clicking the Dock icon while the app
                 // runs, which brings back a window hidden by closing it.
-                if (global::Avalonia.Application.Current?.TryGetFeature<global::Avalonia.Controls.ApplicationLifetimes.IActivatableLifetime>() is { } activatableLifetime)
+                if (Application.Current?.TryGetFeature<IActivatableLifetime>() is { } activatableLifetime)
                 {
                     activatableLifetime.Activated += (_, e) =>
                     {
-                        if (e.Kind == global::Avalonia.Controls.ApplicationLifetimes.ActivationKind.Reopen)
+                        if (e.Kind == ActivationKind.Reopen)
                         {
                             ShowWindow();
                         }
@@ -149,8 +149,8 @@ namespace MeetingControlServer.Avalonia
                 return;
             }
 
-            var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var version = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            var assembly = Assembly.GetExecutingAssembly();
+            var version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                 ?.InformationalVersion ?? assembly.GetName().Version?.ToString() ?? "1.0.0";
             var plusIndex = version.IndexOf('+');
             if (plusIndex >= 0) version = version[..plusIndex];
@@ -203,7 +203,7 @@ namespace MeetingControlServer.Avalonia
         {
             try
             {
-                var assemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
+                var assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
                 // The icon is an embedded Avalonia resource located through the running assembly's
                 // name, so renaming the assembly changes this URI.
                 var iconUri = new Uri($"avares://{assemblyName}/Assets/trayicon.png");
@@ -326,7 +326,7 @@ namespace MeetingControlServer.Avalonia
         /// Static entry so code without an App reference can request a quit; it does nothing when
         /// the current application is not this App.
         /// </summary>
-        internal static void Quit() => (global::Avalonia.Application.Current as App)?.QuitApplication();
+        internal static void Quit() => (Application.Current as App)?.QuitApplication();
 
         private void QuitApplication()
         {

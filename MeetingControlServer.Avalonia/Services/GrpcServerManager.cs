@@ -139,7 +139,7 @@ namespace MeetingControlServer.Avalonia.Services
         public bool EnableCaptionBar { get; set; } = true;
         
         /// <summary>macOS-only: mDNS registration so phones find this machine without scanning.</summary>
-        private readonly Platforms.macOS.BonjourAdvertiser _advertiser = new();
+        private readonly BonjourAdvertiser _advertiser = new();
 
         /// <summary>Unpairs a revoked phone everywhere the server still holds it.</summary>
         public GrpcServerManager(string deviceId, string deviceName, string? pairedDevicesFile = null)
@@ -277,10 +277,10 @@ namespace MeetingControlServer.Avalonia.Services
         public static NotesLibrary Notes => _notes.Value;
         /// <summary>Open notes, and the OS prompt only when no key has been saved yet.</summary>
         private static INotesKeyStore NotesKeyStore()
-            => new Platforms.macOS.KeychainNotesKeyStore();
+            => new KeychainNotesKeyStore();
         /// <summary>Where the certificate lives, so trusting it doesn't depend on where the app was launched.</summary>
         private static ITlsKeyPasswordStore TlsPasswordsFor(string pfxPath)
-            => new Platforms.macOS.KeychainTlsPasswordStore(pfxPath);
+            => new KeychainTlsPasswordStore(pfxPath);
 
         /// <summary>Where the server's TLS certificate (and its private key) are kept.</summary>
         public static string CertificatePath => Path.Combine(HostSettings.Folder, "server.pfx");

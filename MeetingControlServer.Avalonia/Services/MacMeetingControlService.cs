@@ -21,17 +21,14 @@ using Grpc.Core;
 using MeetingControlServer.Avalonia.Platforms.macOS;
 using MeetingControl.Audio;
 using MeetingControl.Security;
-using AudioControlInterface = MeetingControlServer.Avalonia.Services.IAudioControl;
-using WebcamInfoInterface = MeetingControlServer.Avalonia.Services.IWebcamInfo;
-using ScreenCaptureInterface = MeetingControlServer.Avalonia.Services.IScreenCapture;
 
 namespace MeetingControlServer.Avalonia.Services;
 
 public partial class MacMeetingControlService : MeetingControlService.MeetingControlServiceBase
 {
-    private readonly AudioControlInterface                    _audio;
-    private readonly WebcamInfoInterface                      _webcam;
-    private readonly ScreenCaptureInterface                   _screenCapture;
+    private readonly IAudioControl                            _audio;
+    private readonly IWebcamInfo                              _webcam;
+    private readonly IScreenCapture                           _screenCapture;
     private readonly IScreenRecorderAccessor                  _recorder;
     private readonly IHighlighter                             _highlighter;
     private readonly IClipSelection                           _clipSelection;
@@ -65,8 +62,8 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
     /// recording runs.</summary>
     internal RecordingTimeLimit RecordingLimit { get; set; } = RecordingTimeLimit.Shared;
 
-    public const MeetingControl.MessageFormatMajorVersions CurrentMessageFormatMajorVersion = MeetingControl.MessageFormatMajorVersions.V1;
-    public const MeetingControl.MessageFormatMinorVersions CurrentMessageFormatMinorVersion = MeetingControl.MessageFormatMinorVersions.V1;
+    public const MessageFormatMajorVersions CurrentMessageFormatMajorVersion = MessageFormatMajorVersions.V1;
+    public const MessageFormatMinorVersions CurrentMessageFormatMinorVersion = MessageFormatMinorVersions.V1;
 
     /// <summary>
     /// Only the pairing authority and the transport are checked for null here; the optional
@@ -74,9 +71,9 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
     /// no support when it is missing.
     /// </summary>
     public MacMeetingControlService(
-        AudioControlInterface audio,
-        WebcamInfoInterface webcam,
-        ScreenCaptureInterface screenCapture,
+        IAudioControl audio,
+        IWebcamInfo webcam,
+        IScreenCapture screenCapture,
         IScreenRecorderAccessor recorder,
         IHighlighter highlighter,
         IClipSelection clipSelection,
@@ -130,8 +127,8 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
         // and the elapsed value is 0.
         var header = new ResponseHeader
         {
-            MessageFormatMajorVersion = (uint)MeetingControl.MessageFormatMajorVersions.V1,
-            MessageFormatMinorVersion = (uint)MeetingControl.MessageFormatMinorVersions.V1,
+            MessageFormatMajorVersion = (uint)MessageFormatMajorVersions.V1,
+            MessageFormatMinorVersion = (uint)MessageFormatMinorVersions.V1,
             ServerDevice              = serverDevice,
             Timestamp                 = timestamp,
             HasError                  = hasError,
@@ -141,8 +138,8 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
             IsPremiumBuildEnabled     = true,  // Mac host is always premium
             IsHighlighterActive       = _highlighter.IsActive,
             HighlighterMode           = _highlighter.IsSpotlight
-                                            ? MeetingControlProto.HighlighterMode.Spotlight
-                                            : MeetingControlProto.HighlighterMode.Standard,
+                                            ? HighlighterMode.Spotlight
+                                            : HighlighterMode.Standard,
             SupportsMeetingAudio      = _meetingAudio != null,
             SupportsCaptionBar        = _captionBar != null,
             CaptionBarHiddenFromCapture = _captionBar?.HiddenFromCapture ?? false,
@@ -232,7 +229,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
         if (header == null) return ResponseErrorCodes.RequestParsingProblem;
         // Only the major version must match V1; the minor version is not compared, so a V1.x
         // client of any minor version passes.
-        if (header.MessageFormatMajorVersion != (uint)MeetingControl.MessageFormatMajorVersions.V1)
+        if (header.MessageFormatMajorVersion != (uint)MessageFormatMajorVersions.V1)
             return ResponseErrorCodes.IncompatibleMessageVersions;
         // The server id must match exactly under ordinal comparison, so case differences fail;
         // this test applies only when a host identity was supplied.
@@ -378,7 +375,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
     /// Authorizes, records the phone with the host and returns the full device status as the
     /// phone's starting view.
     /// </summary>
-    public override Task<FullStatusResponse> Connect(MeetingControlProto.StatusRequest request, ServerCallContext context)
+    public override Task<FullStatusResponse> Connect(StatusRequest request, ServerCallContext context)
     {
         if (!IsAuthorized(request.RequestHeader, out var error))
             return Task.FromResult(Reject<FullStatusResponse>(error));
@@ -405,7 +402,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
     /// Serves as a keep-alive: it refreshes the host's record of the phone and returns a header
     /// plus the microphone mute state.
     /// </summary>
-    public override Task<StatusResponse> Ping(MeetingControlProto.StatusRequest request, ServerCallContext context)
+    public override Task<StatusResponse> Ping(StatusRequest request, ServerCallContext context)
     {
         if (!IsAuthorized(request.RequestHeader, out var error))
             return Task.FromResult(Reject<StatusResponse>(error));
@@ -438,7 +435,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
     /// Tells the host and the caption bar that the phone has gone; the phone gets a plain success
     /// header.
     /// </summary>
-    public override Task<StatusResponse> Disconnect(MeetingControlProto.StatusRequest request, ServerCallContext context)
+    public override Task<StatusResponse> Disconnect(StatusRequest request, ServerCallContext context)
     {
         if (!IsAuthorized(request.RequestHeader, out var error))
             return Task.FromResult(Reject<StatusResponse>(error));
@@ -541,7 +538,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
 
     // MARK: - Screen Capture
 
-    public override async Task CaptureScreen(MeetingControlProto.StatusRequest request, IServerStreamWriter<ScreenCaptureResponse> responseStream, ServerCallContext context)
+    public override async Task CaptureScreen(StatusRequest request, IServerStreamWriter<ScreenCaptureResponse> responseStream, ServerCallContext context)
     {
         // A streaming RPC answers a refusal with one response holding the error, then ends the
         // stream.
@@ -580,7 +577,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
             // The width and height are taken from the PNG header when it can be read; TryRead
             // fills both out values in either case, and the fallback below overwrites them when it
             // fails.
-            if (MeetingControl.Helpers.PngSize.TryRead(imageData, out width, out height))
+            if (PngSize.TryRead(imageData, out width, out height))
             {
                 // Dimensions read successfully
             }
@@ -601,7 +598,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
             SaveCopy(imageData, imageData.Length);
 
             // Send as chunks to avoid gRPC message size limits
-            var totalChunks = MeetingControl.Helpers.TransferChunks.Count(imageData.Length);
+            var totalChunks = TransferChunks.Count(imageData.Length);
 
             // Splitting keeps each message under gRPC's size limit; all chunks carry the same
             // width, height and total count so the phone can put the image back together in index
@@ -611,7 +608,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
             // Indices start at 0 and rise by one per chunk, so a three-chunk image is sent as 0,
             // 1, 2 with TotalCount 3.
             int chunkIndex = 0;
-            foreach (var chunk in MeetingControl.Helpers.TransferChunks.Split(imageData, imageData.Length))
+            foreach (var chunk in TransferChunks.Split(imageData, imageData.Length))
             {
                 var chunkResponse = new ScreenCaptureResponse
                 {
@@ -682,7 +679,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
     /// <summary>
     /// Show the screen-clip selection window.
     /// </summary>
-    public override Task<StatusResponse> ShowCaptureScreenClipWindow(MeetingControlProto.StatusRequest request, ServerCallContext context)
+    public override Task<StatusResponse> ShowCaptureScreenClipWindow(StatusRequest request, ServerCallContext context)
     {
         // Opens the selection window on the Mac; the phone follows with CaptureClippedScreen or
         // CancelCaptureScreenClipWindow.
@@ -714,7 +711,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
     /// <summary>
     /// Cancel the screen-clip selection window without capturing.
     /// </summary>
-    public override Task<StatusResponse> CancelCaptureScreenClipWindow(MeetingControlProto.StatusRequest request, ServerCallContext context)
+    public override Task<StatusResponse> CancelCaptureScreenClipWindow(StatusRequest request, ServerCallContext context)
     {
         if (!IsAuthorized(request.RequestHeader, out var error))
             return Task.FromResult(Reject<StatusResponse>(error));
@@ -743,7 +740,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
     /// Falls back to a full screen capture when no valid selection is active.
     /// The result is streamed in chunks, tagged with the captured pixel size.
     /// </summary>
-    public override async Task CaptureClippedScreen(MeetingControlProto.StatusRequest request, IServerStreamWriter<ScreenCaptureResponse> responseStream, ServerCallContext context)
+    public override async Task CaptureClippedScreen(StatusRequest request, IServerStreamWriter<ScreenCaptureResponse> responseStream, ServerCallContext context)
     {
         // Refusal is written as one error response, the same as in CaptureScreen.
         if (!IsAuthorized(request.RequestHeader, out var clipError))
@@ -800,12 +797,12 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
             // Saved with the same rules as full-screen captures.
             SaveCopy(imageData, imageData.Length);
 
-            var totalChunks = MeetingControl.Helpers.TransferChunks.Count(imageData.Length);
+            var totalChunks = TransferChunks.Count(imageData.Length);
 
             Console.WriteLine($"[MacMeetingControlService] Sending clipped image: {imageData.Length} bytes in {totalChunks} chunks");
 
             int chunkIndex = 0;
-            foreach (var chunk in MeetingControl.Helpers.TransferChunks.Split(imageData, imageData.Length))
+            foreach (var chunk in TransferChunks.Split(imageData, imageData.Length))
             {
                 // Each chunk repeats the selection's width and height and the total count; indices
                 // run from 0 in order.
@@ -925,7 +922,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
         recorder.RecordingStateChanged += onState;
     }
 
-    public override Task<StatusResponse> StopRecording(MeetingControlProto.StatusRequest request, ServerCallContext context)
+    public override Task<StatusResponse> StopRecording(StatusRequest request, ServerCallContext context)
     {
         if (!IsAuthorized(request.RequestHeader, out var error))
             return Task.FromResult(Reject<StatusResponse>(error));
@@ -941,7 +938,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
         return Task.FromResult(new StatusResponse { ResponseHeader = CreateResponseHeader() });
     }
 
-    public override Task<StatusResponse> EnablePremiumEdition(MeetingControlProto.StatusRequest request, ServerCallContext context)
+    public override Task<StatusResponse> EnablePremiumEdition(StatusRequest request, ServerCallContext context)
     {
         if (!IsAuthorized(request.RequestHeader, out var error))
             return Task.FromResult(Reject<StatusResponse>(error));
@@ -965,7 +962,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
         try
         {
             // Any mode other than Spotlight is shown as the standard highlighter.
-            var isSpotlight = request.Mode == MeetingControlProto.HighlighterMode.Spotlight;
+            var isSpotlight = request.Mode == HighlighterMode.Spotlight;
             // A missing or malformed colour does not fail the call; ParseColor falls back to its
             // default.
             var (r, g, b) = ParseColor(request.Color);
@@ -984,7 +981,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
         }
     }
 
-    public override Task<StatusResponse> DisableScreenHighlighter(MeetingControlProto.StatusRequest request, ServerCallContext context)
+    public override Task<StatusResponse> DisableScreenHighlighter(StatusRequest request, ServerCallContext context)
     {
         if (!IsAuthorized(request.RequestHeader, out var error))
             return Task.FromResult(Reject<StatusResponse>(error));

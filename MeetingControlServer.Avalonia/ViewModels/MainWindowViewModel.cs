@@ -55,9 +55,9 @@ public class MainWindowViewModel : ReactiveObject
     /// Stays null until SetParentWindow is called. Every method that opens a dialog returns early
     /// while it is null.
     /// </summary>
-    private global::Avalonia.Controls.Window _parentWindow;
+    private Window _parentWindow;
     private readonly GrpcServerManager _grpcServerManager;
-    private readonly global::MeetingControlServer.Avalonia.Platforms.macOS.IScreenRecorder _recordingService;
+    private readonly IScreenRecorder _recordingService;
     private Bitmap _qrCodeImage;
     private bool _isRecording;
     private string _recordingStatus = "Off";

@@ -528,7 +528,7 @@ public sealed class NotesTabViewModel : ReactiveObject
 
     private void NewSection()
     {
-        global::MeetingControl.Notes.NoteSection? made = null;
+        NoteSection? made = null;
         // made is set inside the lambda, so it stays null if CreateSection threw before returning.
         if (!TryChange(() => made = _library.CreateSection("New group"))) return;
         if (made is null) return;

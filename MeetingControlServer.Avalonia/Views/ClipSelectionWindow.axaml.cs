@@ -107,7 +107,7 @@ public partial class ClipSelectionWindow : Window
             this.Opened += OnWindowOpened;
         }
         KeyDown += OnKeyDown;
-        System.Console.WriteLine("[ClipSelectionWindow] Window initialized");
+        Console.WriteLine("[ClipSelectionWindow] Window initialized");
     }
 
     /// <summary>
@@ -152,7 +152,7 @@ public partial class ClipSelectionWindow : Window
         
         CreateSelectionUI();
         UpdateSelectionUI();
-        System.Console.WriteLine($"[ClipSelectionWindow] Selection initialized at ({_selectionX}, {_selectionY}) size {_selectionWidth}x{_selectionHeight}");
+        Console.WriteLine($"[ClipSelectionWindow] Selection initialized at ({_selectionX}, {_selectionY}) size {_selectionWidth}x{_selectionHeight}");
     }
 
     private void CreateSelectionUI()
@@ -249,7 +249,7 @@ public partial class ClipSelectionWindow : Window
     {
         if (e.Key == Key.Escape)
         {
-            System.Console.WriteLine("[ClipSelectionWindow] Selection cancelled by user (Escape)");
+            Console.WriteLine("[ClipSelectionWindow] Selection cancelled by user (Escape)");
             SelectionCancelled?.Invoke();
             Close();
         }

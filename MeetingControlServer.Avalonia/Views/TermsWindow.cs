@@ -64,7 +64,7 @@ public sealed class TermsWindow : Window
         // "Read the Terms of Use and Privacy Policy." the pieces are "Read the ", " and " and ".",
         // and each link button goes between two pieces.
         var parts = MeetingControl.Legal.TermsOfUse.NoticeFor(agreedVersion)
-            .Split(new[] { "Terms of Use", "Privacy Policy" }, System.StringSplitOptions.None);
+            .Split(new[] { "Terms of Use", "Privacy Policy" }, StringSplitOptions.None);
         // One TextBlock per word lets the WrapPanel break lines between words, as ordinary text
         // would.
         foreach (var word in parts[0].Split(' ')) AddWord(notice, word);

@@ -33,7 +33,7 @@ internal sealed class CaptionPanelView : NSView
     /// <summary>
     /// Starts empty so a draw before the first Set paints just the background.
     /// </summary>
-    private System.Collections.Generic.IReadOnlyList<CaptionRow> _rows =
+    private IReadOnlyList<CaptionRow> _rows =
         Array.Empty<CaptionRow>();
     private CaptionBarStyle _style = new();
     private double _fontSize = 22;
@@ -52,7 +52,7 @@ internal sealed class CaptionPanelView : NSView
     /// </summary>
     public override bool AcceptsFirstMouse(NSEvent theEvent) => true;
 
-    public void Set(System.Collections.Generic.IReadOnlyList<CaptionRow> rows,
+    public void Set(IReadOnlyList<CaptionRow> rows,
         CaptionBarStyle style, double fontSize)
     {
         _rows = rows;
@@ -127,7 +127,7 @@ internal sealed class CaptionPanelView : NSView
                     new NSRange(0, attributed.Length));
                 // Drawn in an inset rect so the right alignment has a width to align to.
                 ((NSAttributedString)attributed).DrawInRect(
-                    new CoreGraphics.CGRect(20, y + (slotH - h * 1.2) / 2, Bounds.Width - 40, slotH));
+                    new CGRect(20, y + (slotH - h * 1.2) / 2, Bounds.Width - 40, slotH));
             }
             else
             {
