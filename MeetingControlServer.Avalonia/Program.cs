@@ -45,8 +45,7 @@ class Program
                 return;
             }
 
-            var appBuilder = BuildAvaloniaApp();
-            appBuilder.StartWithClassicDesktopLifetime(args);
+            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
             HostCrashReporting.Close();
             Console.WriteLine("Application exited normally.");
         }

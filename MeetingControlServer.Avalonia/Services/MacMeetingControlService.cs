@@ -125,7 +125,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
         // RecordingElapsedSeconds casts the elapsed seconds to uint, which drops the fraction, so
         // 83.9 seconds is reported as 83; with no recorder instance both recording flags are false
         // and the elapsed value is 0.
-        var header = new ResponseHeader
+        return new ResponseHeader
         {
             MessageFormatMajorVersion = (uint)MessageFormatMajorVersions.V1,
             MessageFormatMinorVersion = (uint)MessageFormatMinorVersions.V1,
@@ -148,8 +148,6 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
             HonorsRecordingLength       = true,
             RecordingElapsedSeconds     = (uint)(_recorder.Current?.RecordingElapsed.TotalSeconds ?? 0),
         };
-
-        return header;
     }
 
     /// <summary>
@@ -159,7 +157,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
     /// </summary>
     private FullStatusResponse CreateFullStatusResponse(bool hasError = false, ResponseErrorCodes errorCode = ResponseErrorCodes.ResponseNoError)
     {
-        var response = new FullStatusResponse
+        return new FullStatusResponse
         {
             ResponseHeader           = CreateResponseHeader(hasError, errorCode),
             HasMicrophone            = _audio.HasMicrophone(),
@@ -178,8 +176,6 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
                 IsWebcamOff           = true,
             }
         };
-
-        return response;
     }
 
     /// <summary>
@@ -414,7 +410,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
 
         // Mirrors the app result from CreateFullStatusResponse: no app, microphone unsupported,
         // webcam unsupported and off.
-        var response = new StatusResponse
+        return Task.FromResult(new StatusResponse
         {
             ResponseHeader   = CreateResponseHeader(),
             HasPrimaryApp    = false,
@@ -426,9 +422,7 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
                 IsWebcamSupported     = false,
                 IsWebcamOff           = true,
             }
-        };
-
-        return Task.FromResult(response);
+        });
     }
 
     /// <summary>

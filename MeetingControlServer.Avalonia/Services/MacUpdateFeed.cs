@@ -70,8 +70,7 @@ public static class MacUpdateFeed
     {
         try
         {
-            var json = await http.GetStringAsync(FeedUrl, cancel).ConfigureAwait(false);
-            return Parse(json);
+            return Parse(await http.GetStringAsync(FeedUrl, cancel).ConfigureAwait(false));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {

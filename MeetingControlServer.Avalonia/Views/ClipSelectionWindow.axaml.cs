@@ -198,7 +198,7 @@ public partial class ClipSelectionWindow : Window
 
     private Rectangle CreateHandle()
     {
-        var handle = new Rectangle
+        return new Rectangle
         {
             Width = HandleSize,
             Height = HandleSize,
@@ -206,7 +206,6 @@ public partial class ClipSelectionWindow : Window
             Stroke = Brushes.Red,
             StrokeThickness = 2
         };
-        return handle;
     }
 
     /// <summary>
@@ -379,8 +378,7 @@ public partial class ClipSelectionWindow : Window
     /// </summary>
     private void UpdateCursor(Point point)
     {
-        var mode = GetDragMode(point);
-        Cursor = mode switch
+        Cursor = GetDragMode(point) switch
         {
             DragMode.Move => new Cursor(StandardCursorType.SizeAll),
             DragMode.ResizeTopLeft or DragMode.ResizeBottomRight => new Cursor(StandardCursorType.TopLeftCorner),

@@ -288,8 +288,7 @@ public class ScreenCaptureKitRecorder : IScreenRecorder
             // passed.
             startTcs.TrySetResult(err is null);
         });
-        var captured = await startTcs.Task;
-        if (!captured)
+        if (!await startTcs.Task)
         {
             // Clearing the references here makes a later StopRecording return at once, and keeps
             // OnStreamStopped from acting on this stream.
