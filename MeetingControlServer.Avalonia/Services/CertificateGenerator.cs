@@ -98,10 +98,10 @@ public static class CertificateGenerator
     {
         try
         {
-            var c = X509CertificateLoader.LoadPkcs12FromFile(pfxPath, password, X509KeyStorageFlags.Exportable);
+            var cert = X509CertificateLoader.LoadPkcs12FromFile(pfxPath, password, X509KeyStorageFlags.Exportable);
             // A certificate that expires within seven days counts as unreadable, so LoadOrCreate
             // replaces it.
-            return c.NotAfter > DateTime.Now.AddDays(7) ? c : null;
+            return cert.NotAfter > DateTime.Now.AddDays(7) ? cert : null;
         }
         catch (CryptographicException)
         {

@@ -737,9 +737,9 @@ public partial class MacMeetingControlService : MeetingControlService.MeetingCon
     public override async Task CaptureClippedScreen(StatusRequest request, IServerStreamWriter<ScreenCaptureResponse> responseStream, ServerCallContext context)
     {
         // Refusal is written as one error response, the same as in CaptureScreen.
-        if (!IsAuthorized(request.RequestHeader, out var clipError))
+        if (!IsAuthorized(request.RequestHeader, out var authError))
         {
-            await responseStream.WriteAsync(Reject<ScreenCaptureResponse>(clipError));
+            await responseStream.WriteAsync(Reject<ScreenCaptureResponse>(authError));
             return;
         }
 

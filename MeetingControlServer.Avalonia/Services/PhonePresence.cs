@@ -106,8 +106,8 @@ public sealed class PhonePresence
             var names = _devices.Devices.ToDictionary(d => d.DeviceId, d => d.DeviceName);
             // Expired ids missing from the snapshot become Unknown. Distinct makes two expired
             // streams with one name raise a single leave.
-            foreach (var id in _devices.RemoveExpired(_utcNow()).Select(id => names.GetValueOrDefault(id, "Unknown")).Distinct().ToList())
-                LeaveIfLast(id, PhoneLeft.StoppedAnswering);
+            foreach (var name in _devices.RemoveExpired(_utcNow()).Select(id => names.GetValueOrDefault(id, "Unknown")).Distinct().ToList())
+                LeaveIfLast(name, PhoneLeft.StoppedAnswering);
         }
     }
 

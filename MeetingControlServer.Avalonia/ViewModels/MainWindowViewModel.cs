@@ -569,7 +569,7 @@ public class MainWindowViewModel : ReactiveObject
                         $"Remove \"{name}\"? It will no longer be able to control " +
                         "this computer until it scans the QR code again.",
                         "Remove", "Cancel",
-                        showWarning: false);
+                        confirmIsDefault: false);
                     if (confirmed) RemovePairedDevice(id);
                 })
             });
@@ -598,7 +598,7 @@ public class MainWindowViewModel : ReactiveObject
         await Task.Delay(TimeSpan.FromMilliseconds(800));
         if (await ConfirmWindow.AskAsync(
             _parentWindow, StartAtLoginQuestion,
-            "Start at Login", "Not Now", showWarning: true))
+            "Start at Login", "Not Now", confirmIsDefault: true))
         {
             // This goes through the RunAtStartup setter, which installs the startup agent and
             // rolls the value back if that fails.
@@ -615,7 +615,7 @@ public class MainWindowViewModel : ReactiveObject
         if (!await ConfirmWindow.AskAsync(_parentWindow,
             ResetIdentityQuestion + "\n\n" + ResetIdentityDetail,
             "Reset", "Cancel",
-            showWarning: false))
+            confirmIsDefault: false))
             return;
         ResetIdentityNow();
     }
@@ -1195,11 +1195,11 @@ public class MainWindowViewModel : ReactiveObject
         if (!CanCheckForUpdates || _parentWindow == null)
             return;
         // Feed text supplied by TestRun is parsed in place of a network fetch.
-        string test = TestRun.UpdateFeed;
+        string testFeed = TestRun.UpdateFeed;
         MacUpdate update;
-        if (test != null)
+        if (testFeed != null)
         {
-            update = MacUpdateFeed.Parse(test);
+            update = MacUpdateFeed.Parse(testFeed);
         }
         else
         {
@@ -1238,7 +1238,7 @@ public class MainWindowViewModel : ReactiveObject
             _parentWindow,
             $"Version {update.Version} of Live Companion Desktop is available " +
             $"(you have {AppVersion}).\n\nDownload it now?",
-            "Download", "Later", showWarning: true);
+            "Download", "Later", confirmIsDefault: true);
         // Only opens the download link. Nothing is installed.
         if (download)
             TestRun.Open(update.Download.ToString());

@@ -580,11 +580,11 @@ public sealed class NotesTabViewModel : ReactiveObject
                 false)) return;
         // The section is remembered before the note disappears, so the detail
         // pane can go back to the section the note was deleted from.
-        var section = _note.SectionId;
+        var sectionId = _note.SectionId;
         if (!TryChange(() => _library.DeleteNote(id))) return;
         // A note that was ungrouped has an empty section id, and either branch then selects the
         // unsorted section.
-        SelectSection(_library.Section(section) is not null ? section : string.Empty);
+        SelectSection(_library.Section(sectionId) is not null ? sectionId : string.Empty);
     }
 
     private string? SectionNameOf(MeetingNote note) => _library.Section(note.SectionId)?.Name;

@@ -64,9 +64,9 @@ public sealed class ConfirmWindow : Window
     private bool _confirmed;
 
     /// <summary>Shows a yes/no prompt. Returns true if confirmed.</summary>
-    public static async Task<bool> AskAsync(Window owner, string message, string confirmText, string cancelText = "Cancel", bool showWarning = false)
+    public static async Task<bool> AskAsync(Window owner, string message, string confirmText, string cancelText = "Cancel", bool confirmIsDefault = false)
     {
-        var w = new ConfirmWindow(message, confirmText, cancelText, showWarning);
+        var w = new ConfirmWindow(message, confirmText, cancelText, confirmIsDefault);
         await w.ShowDialog(owner);
         return w._confirmed;
     }
