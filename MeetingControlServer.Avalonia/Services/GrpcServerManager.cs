@@ -135,7 +135,7 @@ namespace MeetingControlServer.Avalonia.Services
         private readonly PhonePresence _presence = new();
         private readonly PhoneActivityTracker _activity = new();
 
-        /// <summary>When caption.bar is on, connection and microphone events are shown there.</summary>
+        /// <summary>When the caption bar is on, connection and microphone events are shown there.</summary>
         public bool EnableCaptionBar { get; set; } = true;
         
         /// <summary>macOS-only: mDNS registration so phones find this machine without scanning.</summary>
@@ -200,7 +200,7 @@ namespace MeetingControlServer.Avalonia.Services
         public string DeviceName => _deviceName;
 
         /// <summary>
-        /// Tells caption.bar that the phone is connected, for the dialog's status line and to
+        /// Tells the caption bar that the phone is connected, for the dialog's status line and to
         /// show the connection on the bar. Called from the connect handler.
         /// </summary>
         public void NotifyClientSeen(DeviceProfile device) => _presence.Seen(device);
@@ -264,7 +264,7 @@ namespace MeetingControlServer.Avalonia.Services
         /// <summary>The phone's own stream has stopped; anything hanging off it must end too.</summary>
         public void NotifyRecordingEnded() => _activity.RecordingEnded();
 
-        /// <summary>The collapsible bar, when caption.bar is on. The app shows it, respecting its own defaults.</summary>
+        /// <summary>The collapsible bar, when the caption bar is on. The app shows it, respecting its own defaults.</summary>
         public static CaptionBarController? CaptionBar { get; private set; }
         
         /// <summary>The notes library, built once and shared by the gRPC service and the settings window.</summary>
@@ -425,7 +425,7 @@ namespace MeetingControlServer.Avalonia.Services
                 // A phone recording its audio holds the microphone silently; the viewer learns
                 // of it here.
                 _activity.Watch(meetingAudioHub);
-                // Only present when caption.bar is enabled.
+                // Only present when the caption bar is enabled.
                 if (EnableCaptionBar)
                 {
                     // The bar is static and created once, so it outlives restarts; each new hub
